@@ -1,5 +1,6 @@
 using System;
 using COSystemLib;
+using Base = COSystemLib.Base;
 
 namespace AdministrationLib.Archives
 {

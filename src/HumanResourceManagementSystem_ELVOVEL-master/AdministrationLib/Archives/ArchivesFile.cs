@@ -1,6 +1,7 @@
 using System;
 using COSystemLib.Ado;
 using COSystemLib;
+using Base = COSystemLib.Base;
 using System.Data;
 
 namespace AdministrationLib.Archives

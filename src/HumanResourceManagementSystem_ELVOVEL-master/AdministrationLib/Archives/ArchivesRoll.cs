@@ -2,6 +2,7 @@ using System;
 using System.Text;
 using COSystemLib.Ado;
 using COSystemLib;
+using Base = COSystemLib.Base;
 using System.Data;
 
 namespace AdministrationLib.Archives
