@@ -1,0 +1,437 @@
+-- AdministrationLib: SQL Server schema (tables, stored procedures, f_splitstr).
+-- Batches are separated by GO lines, as sqlcmd takes them.
+
+-- ============================================================ System (COSystemLib)
+CREATE TABLE System_Department (
+    DepartmentID bigint IDENTITY(1,1) PRIMARY KEY,
+    DepartmentName nvarchar(100),
+    FatherID bigint,
+    AncestorID varchar(500),
+    AncestorName nvarchar(500),
+    OrderStr varchar(100),
+    Status int DEFAULT 1
+)
+CREATE TABLE System_Users (
+    UserID bigint IDENTITY(1,1) PRIMARY KEY,
+    UserName nvarchar(50),
+    Account varchar(50),
+    DepartmentID bigint,
+    post varchar(20),
+    Business varchar(20),
+    SalaryLevel varchar(20),
+    GradeLevel varchar(20),
+    Sex int,
+    IsDifficulty int DEFAULT 1,
+    ShowState int DEFAULT 0,
+    UserStatus int DEFAULT 1,
+    OrderID int,
+    workDate datetime,
+    MobilePhone varchar(50),
+    OfficePhone varchar(50),
+    HomePhone varchar(50),
+    OtherPhone varchar(50),
+    MobileCutty varchar(50),
+    CompanyPhone varchar(50),
+    CompanyCutty varchar(50),
+    Email varchar(100),
+    NowPlaceAddress nvarchar(200),
+    NowPlaceAddressCode varchar(20),
+    CertificateName nvarchar(100),
+    PhotoID bigint,
+    EmployeePicPath varchar(200),
+    Depict nvarchar(500)
+)
+CREATE TABLE System_UserDepartment (
+    ID bigint IDENTITY(1,1) PRIMARY KEY,
+    UserID bigint,
+    DepartmentID bigint,
+    BusinessID varchar(20)
+)
+CREATE TABLE System_UserDepartmentRight (
+    ID bigint IDENTITY(1,1) PRIMARY KEY,
+    UserID bigint,
+    DepartmentID bigint
+)
+CREATE TABLE System_Roles (
+    RoleID bigint IDENTITY(1,1) PRIMARY KEY,
+    RoleName nvarchar(50)
+)
+CREATE TABLE System_RoleUser (
+    ID bigint IDENTITY(1,1) PRIMARY KEY,
+    RoleID bigint,
+    UserID bigint
+)
+CREATE TABLE System_ParamValue (
+    ID bigint IDENTITY(1,1) PRIMARY KEY,
+    ParamTypeID varchar(20),
+    ParamValueID varchar(20),
+    ParamValue varchar(200),
+    ParamValueName nvarchar(200),
+    OrderID int
+)
+CREATE TABLE System_File (
+    ID bigint IDENTITY(1,1) PRIMARY KEY,
+    FileID bigint,
+    FileName nvarchar(200),
+    URL varchar(500),
+    OrderNo int,
+    CreateUserID bigint,
+    CreateDate datetime DEFAULT getdate()
+)
+CREATE TABLE System_FileID (
+    ID bigint PRIMARY KEY,
+    UserID bigint,
+    CreateDate datetime
+)
+CREATE TABLE System_TimeMessage (
+    ID bigint IDENTITY(1,1) PRIMARY KEY,
+    ToUserID bigint,
+    SendUserID bigint,
+    [Content] nvarchar(1000),
+    Location varchar(1000),
+    TypeID varchar(20),
+    WorkID bigint,
+    IsWake int DEFAULT 0,
+    IsRead int DEFAULT 0,
+    Remark nvarchar(500),
+    ReadDateTime datetime,
+    BusinessDateTime datetime,
+    CreateDate datetime DEFAULT getdate()
+)
+CREATE TABLE System_MobileMsgPush (
+    ID bigint IDENTITY(1,1) PRIMARY KEY,
+    Kind int,
+    WorkID bigint,
+    UserID bigint,
+    Title nvarchar(200),
+    IsRead int DEFAULT 0,
+    ReadTime datetime,
+    CreateDate datetime DEFAULT getdate()
+)
+CREATE TABLE System_OperationLog (
+    ID bigint IDENTITY(1,1) PRIMARY KEY,
+    UserID bigint,
+    [Content] nvarchar(2000),
+    CreateDate datetime
+)
+CREATE TABLE System_Group (
+    ID bigint IDENTITY(1,1) PRIMARY KEY,
+    [Name] nvarchar(100),
+    TableName varchar(50),
+    IsPublic int,
+    CreateUserID bigint,
+    CreateDate datetime DEFAULT getdate()
+)
+CREATE TABLE System_GroupList (
+    ID bigint IDENTITY(1,1) PRIMARY KEY,
+    GroupID bigint,
+    ContactID bigint
+)
+CREATE TABLE HR_ChangeDetail (
+    ID bigint IDENTITY(1,1) PRIMARY KEY,
+    UserID bigint,
+    OldDepartmentID bigint,
+    NewDepartmentID bigint,
+    ChangeDate datetime
+)
+CREATE TABLE Register_TrainingClass (
+    ID bigint IDENTITY(1,1) PRIMARY KEY,
+    TrainingClassName nvarchar(200)
+)
+GO
+
+-- ============================================================ Stamps
+CREATE TABLE Administration_StampType (
+    StampTypeID bigint IDENTITY(1,1) PRIMARY KEY,
+    StampTypeName nvarchar(250),
+    Remark nvarchar(500),
+    FatherID varchar(50),
+    LayerID int,
+    OrderID int,
+    Flag varchar(20),
+    AncestorID varchar(500),
+    AncestorName nvarchar(1000),
+    StyleID varchar(50),
+    ReportID varchar(50)
+)
+CREATE TABLE WF_StampManage (
+    ID bigint IDENTITY(1,1) PRIMARY KEY,
+    StampTypeID bigint,
+    StampName nvarchar(200),
+    Remark nvarchar(500),
+    CreateUserId bigint,
+    CreateTime datetime DEFAULT getdate(),
+    State int DEFAULT 0,
+    UpdateUserId bigint,
+    UpdateTime datetime
+)
+GO
+
+-- ============================================================ Archives
+CREATE TABLE Administration_Archives (
+    ID bigint IDENTITY(1,1) PRIMARY KEY,
+    ArchivesID bigint,
+    ArchivesName nvarchar(200),
+    FatherArchivesID bigint,
+    Layer int,
+    IsLeaf int,
+    Summary nvarchar(1000),
+    AncestorID varchar(500),
+    AncestorName nvarchar(1000)
+)
+CREATE TABLE Administration_Archives_Roll (
+    ID bigint IDENTITY(1,1) PRIMARY KEY,
+    RollID bigint,
+    RollType varchar(20),
+    RollNum varchar(50),
+    ArchivesNum varchar(50),
+    RollTitle nvarchar(200),
+    RollKeywords nvarchar(200),
+    DepartmentID bigint,
+    RollForm varchar(50),
+    RollSecret varchar(50),
+    RollDate datetime,
+    RollPerson varchar(50),
+    RollYear varchar(10),
+    RollStoreTerm varchar(50),
+    RollPisition nvarchar(200),
+    RollContent nvarchar(2000),
+    RollRemark nvarchar(1000),
+    RegisterPerson varchar(50),
+    RegisterDateTime datetime,
+    TaskID varchar(50),
+    Number varchar(50)
+)
+CREATE TABLE Administration_Archives_File (
+    ID bigint IDENTITY(1,1) PRIMARY KEY,
+    FileID bigint,
+    RollID bigint,
+    FileSequence varchar(50),
+    FileNum varchar(50),
+    FileTitle nvarchar(200),
+    FileDuty nvarchar(100),
+    FileDate datetime,
+    FilePageAmount int,
+    PageIndex varchar(50),
+    FileCounts int,
+    FileKeyWords nvarchar(200),
+    RegisterPerson varchar(50),
+    RegisterDateTime datetime,
+    ValidBegin datetime,
+    ValidEnd datetime,
+    OrderID int,
+    Remark nvarchar(1000),
+    FileAccessory bigint
+)
+GO
+
+-- ============================================================ Documents
+CREATE TABLE Office_Document (
+    ID bigint IDENTITY(1,1) PRIMARY KEY,
+    DocCode varchar(50),
+    Title nvarchar(200),
+    [Content] ntext,
+    ClassID varchar(20),
+    KindID varchar(20),
+    FileID bigint,
+    FileNum int DEFAULT 0,
+    ChiefRelateUser bigint,
+    ChiefRelateUserName nvarchar(2000),
+    MinorRelateUser bigint,
+    MinorRelateUserName nvarchar(2000),
+    SendOrg nvarchar(200),
+    SendDate datetime,
+    ValidData datetime,
+    Status int,
+    TimeMsg int,
+    Hits int DEFAULT 0,
+    CreateUserID bigint,
+    CreateDate datetime
+)
+CREATE TABLE Office_RelateUser (
+    ID bigint IDENTITY(1,1) PRIMARY KEY,
+    RID bigint,
+    TableName varchar(50),
+    RelateID bigint,
+    TypeID int,
+    CID bigint,
+    CreateUserID bigint
+)
+CREATE TABLE Office_ReadLog (
+    ID bigint IDENTITY(1,1) PRIMARY KEY,
+    DataTable varchar(50),
+    CID bigint,
+    ReadUserID bigint,
+    ReadDate datetime
+)
+CREATE TABLE Office_Comment (
+    ID bigint IDENTITY(1,1) PRIMARY KEY,
+    TableName varchar(50),
+    CID bigint,
+    [Content] nvarchar(2000),
+    CreateUserID bigint,
+    CreateDate datetime,
+    ReplyID bigint,
+    ReplyCount int DEFAULT 0
+)
+CREATE TABLE Office_UserDelete (
+    ID bigint IDENTITY(1,1) PRIMARY KEY,
+    TableName varchar(50),
+    CID bigint,
+    UserID bigint,
+    ActionDate datetime
+)
+CREATE TABLE Office_UserTags (
+    ID bigint IDENTITY(1,1) PRIMARY KEY,
+    DocumentID bigint,
+    UserID bigint,
+    TagID varchar(20)
+)
+GO
+
+-- ============================================================ Mail
+CREATE TABLE Office_Mail (
+    ID bigint IDENTITY(1,1) PRIMARY KEY,
+    Title nvarchar(2000),
+    [Content] ntext,
+    MainUser int,
+    MinorUser int,
+    MainUserID varchar(8000),
+    MinorUserID varchar(8000),
+    SendTag varchar(20),
+    FileID bigint,
+    FileCount int DEFAULT 0,
+    Status int,
+    TimeMsg int,
+    SendDate datetime,
+    SourceMailID bigint,
+    LastType int,
+    Hits int DEFAULT 0,
+    ReadCount int DEFAULT 0,
+    CommentCount int DEFAULT 0,
+    CreateUserID bigint,
+    CreateDate datetime DEFAULT getdate()
+)
+CREATE TABLE Office_MailUser (
+    ID bigint IDENTITY(1,1) PRIMARY KEY,
+    MailID bigint,
+    UserID bigint,
+    TypeID int,
+    ReadCount int DEFAULT 0,
+    ReadTime datetime,
+    LastReadTime datetime,
+    NewComment int DEFAULT 0,
+    IsDel int DEFAULT 0
+)
+CREATE TABLE Office_MailTags (
+    ID bigint IDENTITY(1,1) PRIMARY KEY,
+    MailID bigint,
+    UserID bigint,
+    TagID varchar(20)
+)
+GO
+
+-- ============================================================ News, contacts
+CREATE TABLE WEB_Resource (
+    ID bigint IDENTITY(1,1) PRIMARY KEY,
+    ResourceID bigint,
+    TypeID int,
+    KindID varchar(20),
+    Title nvarchar(500),
+    [Content] ntext,
+    URL varchar(500),
+    FromBy nvarchar(100),
+    Keywords nvarchar(200),
+    State int,
+    LimitDay int DEFAULT 0,
+    Hits int DEFAULT 0,
+    CreateBy bigint,
+    CreateDate datetime,
+    PublicDate datetime,
+    StartDate datetime
+)
+CREATE TABLE WEB_ResourceKind (
+    ID bigint IDENTITY(1,1) PRIMARY KEY,
+    KindID varchar(20),
+    KindName nvarchar(100),
+    ManageLevel int,
+    OrderID int
+)
+CREATE TABLE Office_Contact (
+    ID bigint IDENTITY(1,1) PRIMARY KEY,
+    UserName nvarchar(50),
+    Sex int,
+    Appellation nvarchar(50),
+    Jobs nvarchar(100),
+    Department nvarchar(100),
+    MobilePhone varchar(50),
+    MobileCutty varchar(50),
+    OfficePhone varchar(50),
+    HomePhone varchar(50),
+    OtherPhone varchar(50),
+    Fax varchar(50),
+    Email varchar(100),
+    Company nvarchar(200),
+    Address nvarchar(200),
+    Zip varchar(20),
+    HttpAddress varchar(200),
+    Remark nvarchar(500),
+    IsPublic int,
+    IsInner int,
+    CreateUserID bigint,
+    CreateDate datetime
+)
+GO
+
+-- ============================================================ Votes
+CREATE TABLE HR_Vote (
+    ID bigint IDENTITY(1,1) PRIMARY KEY,
+    Title nvarchar(200),
+    [Content] ntext,
+    VoteKind int,
+    Status int,
+    BeginDate datetime,
+    EndDate datetime,
+    MaxCount int,
+    VoteUserID varchar(8000),
+    IsPublic int,
+    ItemCount int,
+    ItemFileID bigint,
+    FirstFileID bigint,
+    SecondFileID bigint,
+    ThirdFileID bigint,
+    CreateUserID bigint,
+    CreateTime datetime DEFAULT getdate(),
+    UpdateUserID bigint,
+    UpdateTime datetime
+)
+CREATE TABLE HR_VoteItem (
+    ID bigint IDENTITY(1,1) PRIMARY KEY,
+    VoteID bigint,
+    ItemName nvarchar(500),
+    PageURL varchar(500),
+    SelectPic varchar(500),
+    FileNo varchar(50),
+    SelectContent nvarchar(500),
+    [Content] nvarchar(2000),
+    OrderID int,
+    VoteCount int DEFAULT 0,
+    PopCount int DEFAULT 0,
+    CreateUserID bigint
+)
+CREATE TABLE HR_VoteList (
+    ID bigint IDENTITY(1,1) PRIMARY KEY,
+    VoteID bigint,
+    ItemID bigint,
+    CreateUserID bigint,
+    FigerId varchar(100),
+    CreateTime datetime DEFAULT getdate()
+)
+CREATE TABLE HR_VoteUserVote (
+    ID bigint IDENTITY(1,1) PRIMARY KEY,
+    VoteID bigint,
+    UserID bigint,
+    FigerId varchar(100),
+    CreateTime datetime DEFAULT getdate()
+)
+GO
