@@ -43,6 +43,11 @@ namespace AdministrationLib.Tests
             return Convert.ToInt64(Scalar("Insert Into System_Users(UserName,Account,DepartmentID,UserStatus) Values('" + name + "','" + name + "'," + departmentId + ",1) \nSelect SCOPE_IDENTITY()"));
         }
 
+        public static long NewDepartment(string name)
+        {
+            return Convert.ToInt64(Scalar("Insert Into System_Department(DepartmentName,AncestorID,Status) Values('" + name + "','|',1) \nSelect SCOPE_IDENTITY()"));
+        }
+
         /// <summary>A page request whose session holds UserID; returns what the page writes.</summary>
         public static StringWriter Login(long userId)
         {
