@@ -167,6 +167,25 @@ CREATE TABLE WF_StampManage (
 )
 GO
 
+-- 印章登记查询：表0 总数，表1 当前页（@Page 从 0 开始）；State=1 为已删除
+CREATE PROCEDURE Proc_StampManage_Query
+    @StampTypeID bigint = 0,
+    @StampName nvarchar(200) = '',
+    @PageSize int = 20,
+    @Page int = 0
+AS
+Select Count(*) As Total From WF_StampManage A
+ Where IsNull(A.State,0)<>1 And (@StampTypeID=0 Or A.StampTypeID=@StampTypeID) And A.StampName Like '%'+@StampName+'%'
+Select * From (
+    Select ROW_NUMBER() over(Order By A.ID Desc) RowIndex, A.*, T.StampTypeName, U.UserName As CreateUserName
+    From WF_StampManage A
+    Left Join Administration_StampType T On A.StampTypeID=T.StampTypeID
+    Left Join System_Users U On A.CreateUserId=U.UserID
+    Where IsNull(A.State,0)<>1 And (@StampTypeID=0 Or A.StampTypeID=@StampTypeID) And A.StampName Like '%'+@StampName+'%'
+) A Where RowIndex Between @PageSize*@Page+1 And @PageSize*(@Page+1)
+Order By RowIndex
+GO
+
 -- ============================================================ Archives
 CREATE TABLE Administration_Archives (
     ID bigint IDENTITY(1,1) PRIMARY KEY,

@@ -25,7 +25,7 @@ namespace AdministrationLib.Example
             HttpContext.Current = context;
             context.Session["UserID"] = user.Rows[0][0].ToString();
 
-            string root = Add("公章", "0", "1");
+            string root = Add("公章", "", "1");
             string contract = Add("合同章", root, "1");
             Add("财务章", root, "2");
             Add("销售合同章", contract, "1");

@@ -15,6 +15,7 @@ namespace SqlServerStandIn
     internal class Variable
     {
         public char Kind;
+        /// <summary>Characters of a string, 32 for an int.</summary>
         public int Length;
         public object Value = DBNull.Value;
     }
@@ -127,6 +128,7 @@ namespace SqlServerStandIn
         {
             Variable v = new Variable { Kind = TypeKind(t[i].Text) };
             bool isText = t[i].IsAny("text", "ntext");
+            if (t[i].Is("int")) v.Length = 32;
             i++;
             if (i < t.Count && t[i].IsSym("("))
             {
@@ -146,7 +148,11 @@ namespace SqlServerStandIn
             if (TsqlFunctions.IsNull(value)) { v.Value = DBNull.Value; return; }
             switch (v.Kind)
             {
-                case 'i': v.Value = TsqlFunctions.ToInteger(value); break;
+                case 'i':
+                    v.Value = TsqlFunctions.ToInteger(value);
+                    if (v.Length == 32 && ((long)v.Value > int.MaxValue || (long)v.Value < int.MinValue))
+                        throw new TsqlException("Arithmetic overflow error converting expression to data type int.");
+                    break;
                 case 'n': v.Value = TsqlFunctions.ToReal(value); break;
                 case 'd': v.Value = TsqlFunctions.DateText(TsqlFunctions.ToDate(value)); break;
                 default:
