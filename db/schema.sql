@@ -435,3 +435,54 @@ CREATE TABLE HR_VoteUserVote (
     CreateTime datetime DEFAULT getdate()
 )
 GO
+
+-- ============================================================ News and contacts procedures
+-- Resource.Query: the resources the user may see (no Office_RelateUser rows, or a row for all, the user,
+-- the user's department or role), newest first, page @Page (from 0) of @PageSize; only unread when @IsRead=0.
+CREATE PROCEDURE Office_Resource_Query
+    @UserID bigint,
+    @PageSize int = 20,
+    @Page int = 0,
+    @IsRead int = -1,
+    @KindID varchar(20) = '',
+    @Title nvarchar(200) = ''
+AS
+Select * From (
+Select ROW_NUMBER() over(Order By A.CreateDate Desc,A.ID Desc) RowIndex,A.*,
+ Case When Exists(Select 1 From Office_ReadLog L WITH(NOLOCK) Where L.DataTable='WEB_Resource' And L.CID=A.ResourceID And L.ReadUserID=@UserID) Then 1 Else 0 End As IsRead
+From WEB_Resource A WITH(NOLOCK)
+Where (Not Exists(Select 1 From Office_RelateUser B WITH(NOLOCK) Where B.TableName='WEB_Resource' And B.RelateID=A.ResourceID)
+  Or Exists(Select 1 From Office_RelateUser B WITH(NOLOCK) Where B.TableName='WEB_Resource' And B.RelateID=A.ResourceID And (
+	B.TypeID=0
+	Or (B.TypeID=1 And B.CID=@UserID)
+	Or (B.TypeID=2 And B.CID IN(Select DepartmentID From System_Users WITH(NOLOCK) Where UserID=@UserID))
+	Or (B.TypeID=3 And B.CID IN(Select RoleID From System_RoleUser WITH(NOLOCK) Where UserID=@UserID)))))
+ And (@KindID='' Or A.KindID=@KindID)
+ And (@Title='' Or A.Title Like '%'+@Title+'%')
+ And (@IsRead<>0 Or Not Exists(Select 1 From Office_ReadLog L WITH(NOLOCK) Where L.DataTable='WEB_Resource' And L.CID=A.ResourceID And L.ReadUserID=@UserID))
+) T Where RowIndex Between @PageSize*@Page+1 And @PageSize*(@Page+1)
+Order By RowIndex
+GO
+-- ResourceKind.QueryKind: the kinds at @ManageLevel.
+CREATE PROCEDURE Office_ResourceKind_Query
+    @UserID bigint,
+    @ManageLevel int,
+    @KindID varchar(20) = ''
+AS
+Select A.* From WEB_ResourceKind A WITH(NOLOCK)
+Where A.ManageLevel=@ManageLevel And (@KindID='' Or A.KindID=@KindID)
+Order By IsNull(A.OrderID,999999),A.ID
+GO
+-- Contact.Query(ht): the user's own contacts and the public ones, by @Keyword.
+CREATE PROCEDURE Office_Contact_Search
+    @UserID bigint,
+    @Keyword nvarchar(100) = ''
+AS
+Select A.*,Case When A.Sex=0 Then '男' When A.Sex=1 Then '女' Else '' End As SexName,
+ Case When A.IsInner=1 Then '公司' Else '私人' End As InnerName
+From Office_Contact A WITH(NOLOCK)
+Where (A.CreateUserID=@UserID Or A.IsPublic=1)
+ And (@Keyword='' Or A.UserName Like '%'+@Keyword+'%' Or A.MobilePhone Like '%'+@Keyword+'%'
+  Or A.OfficePhone Like '%'+@Keyword+'%' Or A.Company Like '%'+@Keyword+'%')
+Order By A.ID Desc
+GO
