@@ -14,13 +14,7 @@ namespace COSystemLib.Base
         /// </summary>
         public static ParameterList Hashtable2Pl(Hashtable ht)
         {
-            ParameterList pl = new ParameterList();
-            IDictionaryEnumerator de = ht.GetEnumerator();
-            while (de.MoveNext())
-            {
-                pl.addParameter(de.Key.ToString(), SqlDbType.VarChar, 2000, PublicFuction.CStrToSqlStr(de.Value));
-            }
-            return pl;
+            return ToParameterList(ht, true);
         }
 
         /// <summary>
@@ -28,11 +22,16 @@ namespace COSystemLib.Base
         /// </summary>
         public static ParameterList Hashtable2PlNoTrans(Hashtable ht)
         {
+            return ToParameterList(ht, false);
+        }
+
+        private static ParameterList ToParameterList(Hashtable ht, bool escape)
+        {
             ParameterList pl = new ParameterList();
             IDictionaryEnumerator de = ht.GetEnumerator();
             while (de.MoveNext())
             {
-                pl.addParameter(de.Key.ToString(), SqlDbType.VarChar, 2000, PublicFuction.CNullToStr(de.Value));
+                pl.addParameter(de.Key.ToString(), SqlDbType.VarChar, 2000, escape ? PublicFuction.CStrToSqlStr(de.Value) : PublicFuction.CNullToStr(de.Value));
             }
             return pl;
         }
