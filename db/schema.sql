@@ -435,3 +435,108 @@ CREATE TABLE HR_VoteUserVote (
     CreateTime datetime DEFAULT getdate()
 )
 GO
+
+-- ============================================================ Mail procedures
+-- 收件箱（Mail.Query，值已转义）：本人收到的邮件（Office_MailUser 及发给全体的），未被本人删除，按新到旧分页；@IsRead='0' 只取未读
+CREATE PROCEDURE Office_Mail_Search
+    @PageSize int = 20,
+    @Page int = 0,
+    @IsRead varchar(10) = '',
+    @Title varchar(2000) = '',
+    @UserID bigint
+AS
+Declare @Total int
+Select ROW_NUMBER() over(Order By A.ID Desc) RowNum,A.ID,A.Title,A.SendTag,P.ParamValueName SendTagName,A.FileCount,A.CommentCount,A.SendDate,A.CreateDate,
+ A.CreateUserID,U.UserName SendUserName,
+ (Case When Exists(Select 1 From Office_MailUser R Where R.MailID=A.ID And R.UserID=@UserID And R.ReadCount>0) Then 1 Else 0 End) IsRead,
+ IsNull((Select Max(R.NewComment) From Office_MailUser R Where R.MailID=A.ID And R.UserID=@UserID),0) NewComment
+Into #Mail
+From Office_Mail A WITH(NOLOCK)
+ Left Join System_Users U WITH(NOLOCK) On A.CreateUserID=U.UserID
+ Left Join System_ParamValue P WITH(NOLOCK) On P.ParamTypeID='10052201' And A.SendTag=P.ParamValueID
+Where A.Status=1
+ And (A.MainUser=0 Or A.MinorUser=0 Or Exists(Select 1 From Office_MailUser R Where R.MailID=A.ID And R.UserID=@UserID))
+ And Not Exists(Select 1 From Office_MailUser R Where R.MailID=A.ID And R.UserID=@UserID And R.IsDel=1)
+ And (@Title='' Or A.Title Like '%'+Replace(@Title,'''''','''')+'%')
+ And (@IsRead='' Or (@IsRead='0' And Not Exists(Select 1 From Office_MailUser R Where R.MailID=A.ID And R.UserID=@UserID And R.ReadCount>0))
+  Or (@IsRead='1' And Exists(Select 1 From Office_MailUser R Where R.MailID=A.ID And R.UserID=@UserID And R.ReadCount>0)))
+Select @Total=Count(*) From #Mail
+Select *,@Total TotalCount From #Mail Where RowNum Between @PageSize*@Page+1 And @PageSize*(@Page+1) Order By RowNum
+GO
+-- 发件箱（Mail.SendSearch，值已转义）：本人创建的邮件，@Status 为空取全部
+CREATE PROCEDURE Office_Mail_SendSearch
+    @PageSize int = 20,
+    @Page int = 0,
+    @Status varchar(10) = '',
+    @Title varchar(2000) = '',
+    @UserID bigint
+AS
+Declare @Total int
+Select ROW_NUMBER() over(Order By A.ID Desc) RowNum,A.ID,A.Title,A.MainUserID,A.MinorUserID,A.SendTag,P.ParamValueName SendTagName,A.FileCount,A.CommentCount,
+ A.Status,A.SendDate,A.CreateDate,A.Hits,A.ReadCount
+Into #Mail
+From Office_Mail A WITH(NOLOCK)
+ Left Join System_ParamValue P WITH(NOLOCK) On P.ParamTypeID='10052201' And A.SendTag=P.ParamValueID
+Where A.CreateUserID=@UserID
+ And (@Status='' Or A.Status=@Status)
+ And (@Title='' Or A.Title Like '%'+Replace(@Title,'''''','''')+'%')
+Select @Total=Count(*) From #Mail
+Select *,@Total TotalCount From #Mail Where RowNum Between @PageSize*@Page+1 And @PageSize*(@Page+1) Order By RowNum
+GO
+-- 首页（Mail.HomeMyReceive）：最新收到的 @PageSize 封邮件
+CREATE PROCEDURE Office_Mail_HomeSearch
+    @PageSize int = 10,
+    @UserID bigint
+AS
+Select * From (
+ Select ROW_NUMBER() over(Order By A.ID Desc) RowNum,A.ID,A.Title,A.SendDate,A.CreateDate,A.FileCount,U.UserName SendUserName,
+  (Case When Exists(Select 1 From Office_MailUser R Where R.MailID=A.ID And R.UserID=@UserID And R.ReadCount>0) Then 1 Else 0 End) IsRead
+ From Office_Mail A WITH(NOLOCK)
+  Left Join System_Users U WITH(NOLOCK) On A.CreateUserID=U.UserID
+ Where A.Status=1
+  And (A.MainUser=0 Or A.MinorUser=0 Or Exists(Select 1 From Office_MailUser R Where R.MailID=A.ID And R.UserID=@UserID))
+  And Not Exists(Select 1 From Office_MailUser R Where R.MailID=A.ID And R.UserID=@UserID And R.IsDel=1)
+) T Where RowNum<=@PageSize Order By RowNum
+GO
+-- 评论提醒发给邮件创建者；返回一行 (Code, Summary)
+CREATE PROCEDURE Office_Mail_CommentToSendUser
+    @MailID bigint,
+    @UserID bigint
+AS
+Declare @SendUserID bigint,@Title nvarchar(2000)
+Select @SendUserID=CreateUserID,@Title=Title From Office_Mail WITH(NOLOCK) Where ID=@MailID
+IF (IsNull(@SendUserID,0)=0)
+ Select -1 Code,'操作失败，邮件不存在！' Summary
+Else IF (@SendUserID=@UserID)
+ Select 0 Code,'本人的邮件，无需提醒' Summary
+Else
+Begin
+ Insert Into System_TimeMessage (ToUserID,SendUserID,[Content],Location,TypeID,WorkID,BusinessDateTime)
+ Values (@SendUserID,@UserID,IsNull((Select UserName From System_Users Where UserID=@UserID),'')+'评论了您的邮件《'+IsNull(@Title,'')+'》',
+ 'javascript:top.ActionPerform(''100522'',''内部邮件'',''../OfficeManagement/RoutinelyManager/Mail/MailIndex.aspx?ID='+Convert(varchar(20),@MailID)+''');',
+ '100522',@MailID,GetDate())
+ Select 1 Code,'操作成功！' Summary
+End
+GO
+-- 删除（Mail.Del）：@ID 为逗号分隔的邮件号；收到的邮件本人标记删除，本人的草稿直接删除
+CREATE PROCEDURE Office_Mail_Del
+    @ID varchar(8000),
+    @UserID bigint
+AS
+Update Office_MailUser Set IsDel=1 Where UserID=@UserID And ','+@ID+',' Like '%,'+Convert(varchar(20),MailID)+',%'
+Insert Into Office_MailUser(MailID,UserID,IsDel)
+ Select A.ID,@UserID,1 From Office_Mail A Where (A.MainUser=0 Or A.MinorUser=0) And ','+@ID+',' Like '%,'+Convert(varchar(20),A.ID)+',%'
+ And Not Exists(Select 1 From Office_MailUser R Where R.MailID=A.ID And R.UserID=@UserID)
+Delete From Office_Mail Where CreateUserID=@UserID And IsNull(Status,0)<>1 And ','+@ID+',' Like '%,'+Convert(varchar(20),ID)+',%'
+GO
+-- 标签（Mail.SaveTags）：本人在 @MailID（逗号分隔）上的标签改为 @TagID（逗号分隔，参数 10052005）
+CREATE PROCEDURE Office_Mail_UserTagsSave
+    @MailID varchar(8000),
+    @TagID varchar(8000) = '',
+    @UserID varchar(20)
+AS
+Delete From Office_MailTags Where UserID=@UserID And ','+@MailID+',' Like '%,'+Convert(varchar(20),MailID)+',%'
+Insert Into Office_MailTags(MailID,UserID,TagID)
+ Select A.ID,@UserID,P.ParamValueID From Office_Mail A,System_ParamValue P
+ Where P.ParamTypeID='10052005' And ','+@MailID+',' Like '%,'+Convert(varchar(20),A.ID)+',%' And ','+@TagID+',' Like '%,'+P.ParamValueID+',%'
+GO

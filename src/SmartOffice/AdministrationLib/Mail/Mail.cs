@@ -213,7 +213,7 @@ Left Join System_Users U with (nolock) On A.CreateUserID=U.UserID
 
             sql.Append(@"IF EXISTS(SELECT 1 FROM System_TimeMessage with (nolock) WHERE ToUserID=@UserID AND TypeID='100522' AND IsRead=0 AND WorkID=CONVERT(VARCHAR(50),@ID)) 
 Begin 
- UPDATE System_TimeMessage WITH(ROWLOCK) SET IsRead=1,IsWake=1,Reamrk='浏览邮件后取消提醒', 
+ UPDATE System_TimeMessage WITH(ROWLOCK) SET IsRead=1,IsWake=1,Remark='浏览邮件后取消提醒', 
  ReadDateTime=(Case When ReadDateTime Is Null Then getDate() Else ReadDateTime End) 
  WHERE ToUserID=@UserID AND TypeID='100522' AND IsRead=0 AND WorkID=CONVERT(VARCHAR(50),@ID) 
 END 
@@ -557,8 +557,8 @@ Left Join Office_MailUser R ON R.MailID=@ID And R.UserID=A.UserID
         /// <returns></returns>
         public ReturnCode Edit(Hashtable ht, long ID)
         {
-            string str = ht["MainUser"] != null ? ht["MainUser"].ToString().Trim() : string.Empty;
-            string str1 = ht["MinorUser"] != null ? ht["MinorUser"].ToString().Trim() : string.Empty;
+            string str = ht["MainUserID"] != null ? ht["MainUserID"].ToString().Trim() : string.Empty;
+            string str1 = ht["MinorUserID"] != null ? ht["MinorUserID"].ToString().Trim() : string.Empty;
             string[] MainUser = str.Split(',');
             string[] MinorUser = str1.Split(',');
 
