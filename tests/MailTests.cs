@@ -13,6 +13,7 @@ namespace AdministrationLib.Tests
         {
             Db.Login(sender);
             long id;
+            // 页面表单：收件人姓名 MainUser，编号 MainUserID / MinorUserID
             Hashtable ht = new Hashtable { { "Title", title }, { "Content", "正文" }, { "MainUser", "名字" }, { "MainUserID", main },
                 { "MinorUserID", minor }, { "Status", status }, { "TimeMsg", timeMsg } };
             Assert.True(new Mail.Mail().Send(ht, out id).Code >= 0);
@@ -44,6 +45,7 @@ namespace AdministrationLib.Tests
             Assert.Equal(1L, Db.Scalar("Select Count(*) From System_File F, Office_Mail M Where F.FileID=M.FileID And M.ID=" + id));
             Assert.Equal(a + "," + b + "," + c, Users(Db.Query("Select ToUserID From System_TimeMessage Where TypeID='100522' And WorkID=" + id + " Order By ToUserID"), "ToUserID"));
 
+            // 编辑也按编号 MainUserID 改写收件人（原先读姓名 MainUser，收件人成了 UserID 0）
             Hashtable ht = new Hashtable { { "Title", "会议改期" }, { "MainUser", "名字" }, { "MainUserID", c.ToString() }, { "MinorUserID", "" }, { "Status", "1" } };
             Assert.True(mail.Edit(ht, id).Code >= 0);
             Assert.Equal(c.ToString(), Users(mail.MailUser(id, 1)));
@@ -104,6 +106,93 @@ namespace AdministrationLib.Tests
             Db.Login(b);
             Assert.Equal(100, new Mail.Mail().ReadAll().Code);
             Assert.Equal(0L, Db.Scalar("Select Count(*) From Office_MailUser Where UserID=" + b + " And IsNull(ReadCount,0)=0"));
+        }
+        private static string Ids(DataTable dt)
+        {
+            return Users(dt, "ID");
+        }
+
+        [Fact]
+        public void Lists_PageTheReceivedMails_FilterUnreadAndTitle_AndShowSentMailsAndDrafts()
+        {
+            long s = Db.NewUser("mail-s4"), r = Db.NewUser("mail-r4"), x = Db.NewUser("mail-x4");
+            long m1 = Send(s, r.ToString(), "", "列表-一"), m2 = Send(s, "", r.ToString(), "列表-二"), m3 = Send(s, r.ToString(), "", "列表-O'三");
+            long draft = Send(s, r.ToString(), "", "列表-草稿", "0"), m4 = Send(s, x.ToString(), "", "列表-外");
+
+            Db.Login(r);
+            Mail.Mail mail = new Mail.Mail();
+            DataTable page = mail.Query(new Hashtable { { "@Title", "列表-" }, { "@PageSize", "2" }, { "@Page", "0" } });
+            Assert.Equal(m3 + "," + m2, Ids(page));
+            Assert.Equal(3L, page.Rows[0]["TotalCount"]);
+            Assert.Equal(m1.ToString(), Ids(mail.Query(new Hashtable { { "@Title", "列表-" }, { "@PageSize", "2" }, { "@Page", "1" } })));
+            Assert.Equal(m3.ToString(), Ids(mail.Query(new Hashtable { { "@Title", "O'三" } })));
+
+            mail.Read(m2);
+            Assert.Equal(m3 + "," + m1, Ids(mail.Query(new Hashtable { { "@Title", "列表-" }, { "@IsRead", "0" } })));
+            Assert.Equal(m2.ToString(), Ids(mail.Query(new Hashtable { { "@Title", "列表-" }, { "@IsRead", "1" } })));
+            Assert.Equal(m3 + "," + m2, Ids(mail.HomeMyReceive(new Hashtable { { "@PageSize", "2" } })));
+
+            Db.Login(s);
+            Assert.Equal(string.Join(",", m4, draft, m3, m2, m1), Ids(mail.SendSearch(new Hashtable { { "@Title", "列表-" } })));
+            Assert.Equal(draft.ToString(), Ids(mail.SendSearch(new Hashtable { { "@Status", "0" } })));
+        }
+
+        [Fact]
+        public void Comments_RemindTheSender_CountAndFlagNewComments()
+        {
+            long s = Db.NewUser("mail-s5"), r = Db.NewUser("mail-r5");
+            long id = Send(s, r.ToString(), "", "评论测试");
+            Db.Login(r);
+            Mail.Mail mail = new Mail.Mail();
+            Assert.Equal(1, mail.CommentToSendUser(id).Code);
+            Assert.Equal(1L, Db.Scalar("Select Count(*) From System_TimeMessage Where ToUserID=" + s + " And SendUserID=" + r + " And WorkID=" + id));
+            Assert.Equal(-1, mail.CommentToSendUser(id + 1000).Code);
+            Db.Login(s);
+            Assert.Equal(0, mail.CommentToSendUser(id).Code);
+
+            Db.Query("Insert Into Office_Comment(TableName,CID,[Content],CreateUserID) Values('Office_Mail'," + id + ",'好'," + r + "),('Office_Mail'," + id + ",'收到'," + s + ")");
+            Assert.True(mail.CommentCount(id).Code >= 0);
+            Assert.Equal(2L, Mail(id, "CommentCount"));
+            Db.Login(r);
+            Assert.Equal(1L, mail.Query(new Hashtable { { "@Title", "评论测试" } }).Rows[0]["NewComment"]);
+            mail.Read(id);
+            Assert.Equal(0L, mail.Query(new Hashtable { { "@Title", "评论测试" } }).Rows[0]["NewComment"]);
+        }
+
+        [Fact]
+        public void Tags_AreReplacedPerUser_AndDelHidesReceivedMailsAndRemovesOwnDrafts()
+        {
+            long s = Db.NewUser("mail-s6"), r = Db.NewUser("mail-r6");
+            long m1 = Send(s, r.ToString(), "", "删除-一"), m2 = Send(s, r.ToString(), "", "删除-二"), all = Send(s, "0", "", "删除-全员");
+            long draft = Send(s, r.ToString(), "", "删除-草稿", "0");
+            Db.Query("Insert Into System_ParamValue(ParamTypeID,ParamValueID,ParamValueName,OrderID) Values('10052005','mt1','红',1),('10052005','mt2','蓝',2)");
+            try
+            {
+                Db.Login(r);
+                Mail.Mail mail = new Mail.Mail();
+                Assert.True(mail.SaveTags(new Hashtable { { "@MailID", m1 + "," + m2 }, { "@TagID", "mt1,mt2" } }).Code >= 0);
+                Assert.True(mail.SaveTags(new Hashtable { { "@MailID", m1.ToString() }, { "@TagID", "mt2" } }).Code >= 0);
+                Assert.Equal("mt2,mt1,mt2", Users(mail.QueryTags(m1 + "," + m2), "TagID"));
+                Assert.Equal("蓝", mail.QueryTags(m1.ToString()).Rows[0]["TagName"]);
+                Db.Login(s);
+                Assert.Empty(mail.QueryTags(m1 + "," + m2).Rows);
+
+                Assert.True(mail.Del(new Hashtable { { "@ID", draft + "," + m1 } }).Code >= 0);
+                Assert.Equal(string.Join(",", all, m2, m1), Ids(mail.SendSearch(new Hashtable { { "@Title", "删除-" } })));
+                long late = Db.NewUser("mail-n6");
+                foreach (long u in new[] { r, late })
+                {
+                    Db.Login(u);
+                    Assert.True(mail.Del(new Hashtable { { "@ID", m1 + "," + all } }).Code >= 0);
+                }
+                Assert.Empty(mail.Query(new Hashtable { { "@Title", "删除-" } }).Rows);
+                Db.Login(r);
+                Assert.Equal(m2.ToString(), Ids(mail.Query(new Hashtable { { "@Title", "删除-" } })));
+            }
+            finally
+            {
+                Db.Query("Delete From System_ParamValue Where ParamTypeID='10052005' And ParamValueID In ('mt1','mt2')");
+            }
         }
     }
 }
