@@ -504,6 +504,8 @@ Where (A.CreateUserID=@UserID Or A.IsPublic=1)
  And (@Keyword='' Or A.UserName Like '%'+@Keyword+'%' Or A.MobilePhone Like '%'+@Keyword+'%'
   Or A.OfficePhone Like '%'+@Keyword+'%' Or A.Company Like '%'+@Keyword+'%')
 Order By A.ID Desc
+GO
+
 -- ============================================================ Mail procedures
 -- 收件箱（Mail.Query，值已转义）：本人收到的邮件（Office_MailUser 及发给全体的），未被本人删除，按新到旧分页；@IsRead='0' 只取未读
 CREATE PROCEDURE Office_Mail_Search
