@@ -435,3 +435,189 @@ CREATE TABLE HR_VoteUserVote (
     CreateTime datetime DEFAULT getdate()
 )
 GO
+
+-- ============================================================ Votes procedures
+-- f_splitstr walks the string one character at a time (no CHARINDEX/SUBSTRING in the stand-in).
+CREATE FUNCTION f_splitstr(@str varchar(8000), @sep varchar(10))
+RETURNS @t TABLE (F1 varchar(100))
+AS
+BEGIN
+    DECLARE @c varchar(1), @piece varchar(8000)
+    SET @piece = ''
+    WHILE IsNull(@str, '') <> ''
+    BEGIN
+        SET @c = Convert(varchar(1), @str)
+        SET @str = Replace('<f_splitstr>' + @str, '<f_splitstr>' + @c, '')
+        IF @c = @sep
+        BEGIN
+            INSERT INTO @t (F1) VALUES (@piece)
+            SET @piece = ''
+        END
+        ELSE
+            SET @piece = @piece + @c
+    END
+    INSERT INTO @t (F1) VALUES (@piece)
+    RETURN
+END
+GO
+-- 在职人员投票：@ItemID 为一个或逗号分隔的多个选项；返回一行 (Code, Summary)，成功时 Summary 为 选项ID:票数:选项名称;...
+CREATE PROCEDURE HR_Vote_Vote
+    @ItemID varchar(8000),
+    @UserID bigint
+AS
+DECLARE @Item TABLE (ItemID bigint)
+DECLARE @VoteID bigint, @Cur bigint, @Summary nvarchar(4000)
+Insert Into @Item(ItemID) Select Convert(bigint, F1) From f_splitstr(@ItemID, ',') Where F1<>''
+Select @VoteID=Max(VoteID) From HR_VoteItem Where ID In (Select ItemID From @Item)
+IF @VoteID Is Null Or Exists(Select 1 From @Item Where ItemID Not In (Select ID From HR_VoteItem Where VoteID=@VoteID))
+BEGIN
+    Select -1 Code, '投票选项不存在' Summary
+    RETURN
+END
+IF Not Exists(Select 1 From HR_Vote Where ID=@VoteID And Status=1 And BeginDate<=GetDate() And EndDate>=GetDate())
+BEGIN
+    Select -2 Code, '投票未开始或已结束' Summary
+    RETURN
+END
+IF Not Exists(Select 1 From HR_Vote Where ID=@VoteID And (IsNull(VoteUserID,'')='' Or ','+VoteUserID+',' Like '%,'+Convert(varchar(20),@UserID)+',%'))
+BEGIN
+    Select -3 Code, '您不在本次投票的人员范围内' Summary
+    RETURN
+END
+IF Exists(Select 1 From HR_VoteList Where VoteID=@VoteID And CreateUserID=@UserID)
+BEGIN
+    Select -4 Code, '您已经投过票了' Summary
+    RETURN
+END
+IF Exists(Select 1 From HR_Vote Where ID=@VoteID And IsNull(MaxCount,0)>0 And MaxCount<(Select Count(1) From @Item))
+BEGIN
+    Select -5 Code, '超过了最多可选的项数' Summary
+    RETURN
+END
+Begin Transaction
+Insert Into HR_VoteList(VoteID,ItemID,CreateUserID) Select @VoteID, ItemID, @UserID From @Item
+Insert Into HR_VoteUserVote(VoteID,UserID) Values(@VoteID,@UserID)
+Update HR_VoteItem Set VoteCount=IsNull(VoteCount,0)+1 Where ID In (Select ItemID From @Item)
+Commit Transaction
+Set @Summary=''
+Select @Cur=Min(ItemID) From @Item
+While @Cur Is Not Null
+Begin
+    Select @Summary=@Summary+Convert(varchar(20),ID)+':'+Convert(varchar(20),VoteCount)+':'+IsNull(ItemName,'')+';' From HR_VoteItem Where ID=@Cur
+    Select @Cur=Min(ItemID) From @Item Where ItemID>@Cur
+End
+Select 1 Code, @Summary Summary
+GO
+-- 非在职人员按指纹Id投票，规则同 HR_Vote_Vote（不限人员范围）
+CREATE PROCEDURE HR_OtherVote_Vote
+    @ItemID varchar(8000),
+    @FigerId varchar(100)
+AS
+DECLARE @Item TABLE (ItemID bigint)
+DECLARE @VoteID bigint, @Cur bigint, @Summary nvarchar(4000)
+Insert Into @Item(ItemID) Select Convert(bigint, F1) From f_splitstr(@ItemID, ',') Where F1<>''
+Select @VoteID=Max(VoteID) From HR_VoteItem Where ID In (Select ItemID From @Item)
+IF @VoteID Is Null Or Exists(Select 1 From @Item Where ItemID Not In (Select ID From HR_VoteItem Where VoteID=@VoteID))
+BEGIN
+    Select -1 Code, '投票选项不存在' Summary
+    RETURN
+END
+IF Not Exists(Select 1 From HR_Vote Where ID=@VoteID And Status=1 And BeginDate<=GetDate() And EndDate>=GetDate())
+BEGIN
+    Select -2 Code, '投票未开始或已结束' Summary
+    RETURN
+END
+IF Exists(Select 1 From HR_VoteList Where VoteID=@VoteID And FigerId=@FigerId)
+BEGIN
+    Select -4 Code, '您已经投过票了' Summary
+    RETURN
+END
+IF Exists(Select 1 From HR_Vote Where ID=@VoteID And IsNull(MaxCount,0)>0 And MaxCount<(Select Count(1) From @Item))
+BEGIN
+    Select -5 Code, '超过了最多可选的项数' Summary
+    RETURN
+END
+Begin Transaction
+Insert Into HR_VoteList(VoteID,ItemID,FigerId) Select @VoteID, ItemID, @FigerId From @Item
+Insert Into HR_VoteUserVote(VoteID,FigerId) Values(@VoteID,@FigerId)
+Update HR_VoteItem Set VoteCount=IsNull(VoteCount,0)+1 Where ID In (Select ItemID From @Item)
+Commit Transaction
+Set @Summary=''
+Select @Cur=Min(ItemID) From @Item
+While @Cur Is Not Null
+Begin
+    Select @Summary=@Summary+Convert(varchar(20),ID)+':'+Convert(varchar(20),VoteCount)+':'+IsNull(ItemName,'')+';' From HR_VoteItem Where ID=@Cur
+    Select @Cur=Min(ItemID) From @Item Where ItemID>@Cur
+End
+Select 1 Code, @Summary Summary
+GO
+-- 撤销用户的投票 @ID（HR_VoteUserVote.ID）：删除其选项记录并减少票数；返回一行 (Code, Summary)
+CREATE PROCEDURE HR_Vote_UserVoteDel
+    @ID bigint,
+    @UserID bigint
+AS
+DECLARE @VoteID bigint
+Select @VoteID=VoteID From HR_VoteUserVote Where ID=@ID And UserID=@UserID
+IF @VoteID Is Null
+BEGIN
+    Select -1 Code, '没有找到您的这次投票' Summary
+    RETURN
+END
+Begin Transaction
+Update HR_VoteItem Set VoteCount=IsNull(VoteCount,0)-1 Where ID In (Select ItemID From HR_VoteList Where VoteID=@VoteID And CreateUserID=@UserID)
+Delete HR_VoteList Where VoteID=@VoteID And CreateUserID=@UserID
+Delete HR_VoteUserVote Where ID=@ID
+Commit Transaction
+Select 1 Code, '撤销投票成功' Summary
+GO
+-- 用户所投的票（我的投票），ID 供 GetUserVote / DelUserVote 使用
+CREATE PROCEDURE HR_Vote_UserVoteList
+    @UserID bigint,
+    @PageSize int = 9999999,
+    @Page int = 0
+AS
+Select * From (
+    Select ROW_NUMBER() over(Order By A.ID Desc) RowNo, A.ID, A.VoteID, A.UserID, A.CreateTime,
+        V.Title, V.VoteKind, V.Status, V.BeginDate, V.EndDate
+    From HR_VoteUserVote A
+    Inner Join HR_Vote V On A.VoteID=V.ID
+    Where A.UserID=@UserID
+) T Where T.RowNo>@PageSize*@Page And T.RowNo<=@PageSize*@Page+@PageSize
+Order By T.RowNo
+GO
+-- 个人中心：用户可参加的进行中的投票，件数由 @PageSize 限定
+CREATE PROCEDURE HR_Vote_GetVoteList
+    @UserID bigint,
+    @PageSize int = 10,
+    @Page int = 0
+AS
+Select * From (
+    Select ROW_NUMBER() over(Order By A.ID Desc) RowNo, A.ID, A.Title, A.VoteKind, A.BeginDate, A.EndDate, A.MaxCount,
+        Case When Exists(Select 1 From HR_VoteUserVote U Where U.VoteID=A.ID And U.UserID=@UserID) Then 1 Else 0 End IsVote
+    From HR_Vote A
+    Where A.Status=1 And A.BeginDate<=GetDate() And A.EndDate>=GetDate()
+    And (IsNull(A.VoteUserID,'')='' Or ','+A.VoteUserID+',' Like '%,'+Convert(varchar(20),@UserID)+',%')
+) T Where T.RowNo>@PageSize*@Page And T.RowNo<=@PageSize*@Page+@PageSize
+Order By T.RowNo
+GO
+-- 用户看到的一条投票：VoteState 0 未开始 1 进行中 2 已结束；UserVoteID 为其投票记录（0 未投）
+CREATE PROCEDURE HR_Vote_Read
+    @VoteID bigint,
+    @UserID bigint
+AS
+Select A.*,
+    Case When A.BeginDate>GetDate() Then 0 When A.EndDate<GetDate() Then 2 Else 1 End VoteState,
+    IsNull((Select Max(U.ID) From HR_VoteUserVote U Where U.VoteID=A.ID And U.UserID=@UserID),0) UserVoteID
+From HR_Vote A
+Where A.ID=@VoteID And A.Status=1
+And (IsNull(A.VoteUserID,'')='' Or ','+A.VoteUserID+',' Like '%,'+Convert(varchar(20),@UserID)+',%')
+GO
+-- 投票页面的数据：表0 投票，表1 选项及票数，表2 用户所选的选项
+CREATE PROCEDURE HR_Vote_GetVote
+    @VoteID bigint,
+    @UserID bigint
+AS
+Select A.* From HR_Vote A Where A.ID=@VoteID
+Select I.* From HR_VoteItem I Where I.VoteID=@VoteID Order By I.OrderID
+Select L.ID, L.ItemID, L.CreateTime From HR_VoteList L Where L.VoteID=@VoteID And L.CreateUserID=@UserID
+GO

@@ -328,11 +328,11 @@ From HR_Vote A Where 1=1 ";
                 else
                 {
                     Itemsb.Append(
-                    "Insert Into HR_VoteItem(VoteID,ItemName,PageURL,SelectPic,SelectContent,Content,OrderID,CreateUserID)values\n"
+                    "Insert Into HR_VoteItem(VoteID,ItemName,PageURL,SelectPic,FileNo,SelectContent,Content,OrderID,CreateUserID)values\n"
                     + "(@VoteID,'"
                     + PublicFuction.CStrToSqlStr(Item["ItemName" + count.ToString()]) + "','"
                     + PublicFuction.CStrToSqlStr(Item["PageURL" + count.ToString()]) + "','"
-                    + PublicFuction.CStrToSqlStr(Item["SelectPic" + count.ToString()]) + "','"
+                    + PublicFuction.CStrToSqlStr(Item["SelectPic" + count.ToString()]) + "','" + PublicFuction.CStrToSqlStr(Item["FileNo" + count.ToString()]) + "','"
                     + PublicFuction.CStrToSqlStr(Item["SelectContent" + count.ToString()]) + "','"
                     + PublicFuction.CStrToSqlStr(Item["Content" + count.ToString()]) + "',"
                     + count + ",@CreateUserID\n)\n");
@@ -400,7 +400,7 @@ From HR_Vote A Where 1=1 ";
                     rc = COSystemLib.DataSource.Execute("Delete WEB_Resource Where FromBy='" + FromBy + "' And Keywords='" + VoteID + "' ", null);
 
                 }
-                else //否则更新或新增推送信息
+                else if (IsPublic) //否则更新或新增推送信息
                 {
                     DataTable ReDt = new DataTable();
                     COSystemLib.DataSource.Query("Select ID From WEB_Resource Where FromBy='" + FromBy + "' And Keywords='" + VoteID + "' ", null, ReDt);
