@@ -435,3 +435,228 @@ CREATE TABLE HR_VoteUserVote (
     CreateTime datetime DEFAULT getdate()
 )
 GO
+
+-- ============================================================ Documents procedures
+-- 收文列表（queryMyReceive(ht)，值已转义）：与 queryMyReceive(string) 同一收文规则；@Page 从 0 起；@IsRead=0 只取未读；
+-- @IsDel=1（UserDelete.DelDocumentAll(ht)）时把符合条件的发文记为本人已删除
+CREATE PROCEDURE Office_Document_Search
+    @UserID bigint,
+    @Title varchar(200) = '',
+    @ClassID varchar(20) = '',
+    @StartDate varchar(20) = '',
+    @EndDate varchar(20) = '',
+    @IsRead int = -1,
+    @IsDel int = 0,
+    @PageSize int = 20,
+    @Page int = 0
+AS
+Set @Title=Replace(@Title,'''''','''')
+Declare @DeptId bigint, @PostId varchar(20)
+Select @DeptId=DepartmentID, @PostId=IsNull(post,'0') From System_Users Where UserID=@UserID
+Select A.ID Into #Doc From Office_Document A
+Where A.ID IN(
+    Select RelateID From Office_RelateUser Where TableName IN ('Office_Document_C','Office_Document_M') And TypeID=1 And CID=@UserID
+    Union
+    Select RelateID From Office_RelateUser Where TableName IN ('Office_Document_C','Office_Document_M') And TypeID=2 And CID=@DeptId
+        And RelateID Not IN(Select RelateID From Office_RelateUser Where TableName IN ('Office_Document_C','Office_Document_M') And TypeID=3)
+    Union
+    Select RelateID From Office_RelateUser Where TableName IN ('Office_Document_C','Office_Document_M') And TypeID=3 And CID=@PostId
+        And (RelateID Not IN(Select RelateID From Office_RelateUser Where TableName IN ('Office_Document_C','Office_Document_M') And TypeID=2)
+          Or RelateID IN(Select RelateID From Office_RelateUser Where TableName IN ('Office_Document_C','Office_Document_M') And TypeID=2 And CID=@DeptId))
+)
+And A.ID Not IN(
+    Select CID From Office_UserDelete Where TableName='Office_Document' And UserID=@UserID
+    Union
+    Select CID From Office_UserDelete Where TableName='Office_Document_Send' And CID Not IN(Select CID From Office_ReadLog Where DataTable='Office_Document' And ReadUserID=@UserID)
+)
+And IsNull(A.Status,0) Not IN (0)
+And (@Title='' Or A.Title Like '%'+@Title+'%')
+And (@ClassID='' Or A.ClassID=@ClassID)
+And (@StartDate='' Or Convert(varchar(10),A.SendDate,120)>=@StartDate)
+And (@EndDate='' Or Convert(varchar(10),A.SendDate,120)<=@EndDate)
+And (@IsRead<0
+    Or (@IsRead=0 And Not Exists(Select 1 From Office_ReadLog Where DataTable='Office_Document' And CID=A.ID And ReadUserID=@UserID))
+    Or (@IsRead=1 And Exists(Select 1 From Office_ReadLog Where DataTable='Office_Document' And CID=A.ID And ReadUserID=@UserID)))
+IF (@IsDel=1)
+    Insert Into Office_UserDelete(TableName,CID,UserID,ActionDate)
+    Select 'Office_Document',ID,@UserID,GetDate() From #Doc
+ELSE
+    Select * From (
+        Select ROW_NUMBER() over(Order By A.SendDate Desc,A.ID Desc) As RowNum,A.*,U.UserName As SendUserName,P.ParamValueName As ClassName,
+            (Select Count(*) From Office_ReadLog Where DataTable='Office_Document' And CID=A.ID) As ReadNum,
+            (Select Count(*) From Office_ReadLog Where DataTable='Office_Document' And CID=A.ID And ReadUserID=@UserID) As MyReadNum,
+            (Select Count(*) From Office_Comment Where TableName='Office_Document' And CID=A.ID) As CommentNum
+        From Office_Document A
+        Left Join System_ParamValue P On A.ClassID=P.ParamValueID And P.ParamTypeID='10052001'
+        Left Join System_Users U On A.CreateUserID=U.UserID
+        Where A.ID IN(Select ID From #Doc)
+    ) T
+    Where RowNum Between @PageSize*@Page+1 And @PageSize*(@Page+1)
+    Order By RowNum
+GO
+-- 首页收文（HomeMyReceive(ht)）：最新 @PageSize 条
+CREATE PROCEDURE Office_Document_HomeSearch
+    @UserID bigint,
+    @ClassID varchar(20) = '',
+    @PageSize int = 10
+AS
+Declare @DeptId bigint, @PostId varchar(20)
+Select @DeptId=DepartmentID, @PostId=IsNull(post,'0') From System_Users Where UserID=@UserID
+Select * From (
+    Select ROW_NUMBER() over(Order By A.SendDate Desc,A.ID Desc) As RowNum,A.*,U.UserName As SendUserName,P.ParamValueName As ClassName,
+        (Select Count(*) From Office_ReadLog Where DataTable='Office_Document' And CID=A.ID And ReadUserID=@UserID) As MyReadNum
+    From Office_Document A
+    Left Join System_ParamValue P On A.ClassID=P.ParamValueID And P.ParamTypeID='10052001'
+    Left Join System_Users U On A.CreateUserID=U.UserID
+    Where A.ID IN(
+        Select RelateID From Office_RelateUser Where TableName IN ('Office_Document_C','Office_Document_M') And TypeID=1 And CID=@UserID
+        Union
+        Select RelateID From Office_RelateUser Where TableName IN ('Office_Document_C','Office_Document_M') And TypeID=2 And CID=@DeptId
+            And RelateID Not IN(Select RelateID From Office_RelateUser Where TableName IN ('Office_Document_C','Office_Document_M') And TypeID=3)
+        Union
+        Select RelateID From Office_RelateUser Where TableName IN ('Office_Document_C','Office_Document_M') And TypeID=3 And CID=@PostId
+            And (RelateID Not IN(Select RelateID From Office_RelateUser Where TableName IN ('Office_Document_C','Office_Document_M') And TypeID=2)
+              Or RelateID IN(Select RelateID From Office_RelateUser Where TableName IN ('Office_Document_C','Office_Document_M') And TypeID=2 And CID=@DeptId))
+    )
+    And A.ID Not IN(
+        Select CID From Office_UserDelete Where TableName='Office_Document' And UserID=@UserID
+        Union
+        Select CID From Office_UserDelete Where TableName='Office_Document_Send' And CID Not IN(Select CID From Office_ReadLog Where DataTable='Office_Document' And ReadUserID=@UserID)
+    )
+    And IsNull(A.Status,0) Not IN (0)
+    And (@ClassID='' Or A.ClassID=@ClassID)
+) T
+Where RowNum<=@PageSize
+Order By RowNum
+GO
+-- 发文列表（Document.Send(ht)，值已转义）：本人所发、未从发文箱删除的发文；@Status<0 为全部；@Page 从 0 起
+CREATE PROCEDURE Office_Document_Send_Search
+    @UserID bigint,
+    @Title varchar(200) = '',
+    @ClassID varchar(20) = '',
+    @StartDate varchar(20) = '',
+    @EndDate varchar(20) = '',
+    @Status int = -1,
+    @PageSize int = 20,
+    @Page int = 0
+AS
+Set @Title=Replace(@Title,'''''','''')
+Select * From (
+    Select ROW_NUMBER() over(Order By A.ID Desc) As RowNum,A.*,U.UserName As SendUserName,P.ParamValueName As ClassName,
+        (Select Count(*) From Office_ReadLog Where DataTable='Office_Document' And CID=A.ID) As ReadNum,
+        (Select Count(*) From Office_Comment Where TableName='Office_Document' And CID=A.ID) As CommentNum
+    From Office_Document A
+    Left Join System_ParamValue P On A.ClassID=P.ParamValueID And P.ParamTypeID='10052001'
+    Left Join System_Users U On A.CreateUserID=U.UserID
+    Where A.CreateUserID=@UserID
+    And Not Exists(Select 1 From Office_UserDelete Where TableName='Office_Document_Send' And CID=A.ID)
+    And (@Status<0 Or IsNull(A.Status,0)=@Status)
+    And (@Title='' Or A.Title Like '%'+@Title+'%')
+    And (@ClassID='' Or A.ClassID=@ClassID)
+    And (@StartDate='' Or Convert(varchar(10),A.SendDate,120)>=@StartDate)
+    And (@EndDate='' Or Convert(varchar(10),A.SendDate,120)<=@EndDate)
+) T
+Where RowNum Between @PageSize*@Page+1 And @PageSize*(@Page+1)
+Order By RowNum
+GO
+-- 发文提醒（SendTimeMessage）：给每个收文人一条 TypeID 10052010 的提醒（Document.Hits 取消）
+CREATE PROCEDURE Office_Document_ToMessage
+    @ID bigint,
+    @UserID bigint
+AS
+Insert Into System_TimeMessage(ToUserID,SendUserID,[Content],TypeID,WorkID,IsWake,IsRead,CreateDate)
+Select U.UserID,@UserID,'请阅读发文：'+IsNull(D.Title,''),'10052010',D.ID,0,0,GetDate()
+From System_Users U, Office_Document D
+Where D.ID=@ID And U.UserStatus=1
+And (
+    Exists(Select 1 From Office_RelateUser Where RelateID=D.ID And TableName IN ('Office_Document_C','Office_Document_M') And TypeID=1 And CID=U.UserID)
+    Or (Exists(Select 1 From Office_RelateUser Where RelateID=D.ID And TableName IN ('Office_Document_C','Office_Document_M') And TypeID=2 And CID=U.DepartmentID)
+        And Not Exists(Select 1 From Office_RelateUser Where RelateID=D.ID And TableName IN ('Office_Document_C','Office_Document_M') And TypeID=3))
+    Or (Exists(Select 1 From Office_RelateUser Where RelateID=D.ID And TableName IN ('Office_Document_C','Office_Document_M') And TypeID=3 And CID=U.post)
+        And (Not Exists(Select 1 From Office_RelateUser Where RelateID=D.ID And TableName IN ('Office_Document_C','Office_Document_M') And TypeID=2)
+          Or Exists(Select 1 From Office_RelateUser Where RelateID=D.ID And TableName IN ('Office_Document_C','Office_Document_M') And TypeID=2 And CID=U.DepartmentID)))
+)
+And Not Exists(Select 1 From System_TimeMessage Where ToUserID=U.UserID And TypeID='10052010' And WorkID=D.ID And IsNull(IsWake,0)=0)
+Select 1 As Code,'已提醒'+Convert(varchar(10),@@ROWCOUNT)+'人' As Summary
+GO
+-- 评论提醒（Document.CommentMessage）：@ID 为评论（或回复）ID，提醒发文作者（TypeID 101000，Comment.DeleteReply 删除）
+CREATE PROCEDURE Office_Comment_ToMessage
+    @ID bigint,
+    @TypeName varchar(50),
+    @FromUserID bigint
+AS
+Insert Into System_TimeMessage(ToUserID,SendUserID,[Content],TypeID,WorkID,IsWake,IsRead,CreateDate)
+Select D.CreateUserID,@FromUserID,IsNull(U.UserName,'')+@TypeName+'了您的发文：'+IsNull(D.Title,''),'101000',C.ID,0,0,GetDate()
+From Office_Comment C
+Inner Join Office_Document D On C.CID=D.ID
+Left Join System_Users U On U.UserID=@FromUserID
+Where C.ID=@ID And C.TableName='Office_Document' And D.CreateUserID<>@FromUserID
+Select 1 As Code,'操作成功' As Summary
+GO
+-- 发文标签（UserTags.Save）：@DocumentID 为逗号分隔的发文ID；给这些发文加上标签 @TagID，@IsDel=1 时去掉（@TagID 为空去掉全部）
+CREATE PROCEDURE Office_Document_UserTagsSave
+    @UserID bigint,
+    @DocumentID varchar(2000),
+    @TagID varchar(20) = '',
+    @IsDel int = 0
+AS
+IF (@IsDel=1)
+    Delete Office_UserTags Where UserID=@UserID And (@TagID='' Or TagID=@TagID)
+    And ','+@DocumentID+',' Like '%,'+Convert(varchar(20),DocumentID)+',%'
+ELSE
+    Insert Into Office_UserTags(DocumentID,UserID,TagID)
+    Select A.ID,@UserID,@TagID From Office_Document A
+    Where ','+@DocumentID+',' Like '%,'+Convert(varchar(20),A.ID)+',%'
+    And Not Exists(Select 1 From Office_UserTags Where DocumentID=A.ID And UserID=@UserID And TagID=@TagID)
+GO
+-- 阅读情况（ReadLog.QueryLog）：表0 总数，表1 该页（@PageNum 从 1 起）；@Flag 1 已读，2 未读
+CREATE PROCEDURE Proc_OfficeReadLog_Query
+    @RelateID bigint,
+    @TableName varchar(50),
+    @Flag varchar(10) = '',
+    @PageSize int = 20,
+    @PageNum int = 1
+AS
+Declare @Temp table(TypeID int, CID bigint)
+Insert Into @Temp(TypeID,CID)
+Select TypeID,CID From Office_RelateUser Where RelateID=@RelateID And TableName Like @TableName+'%'
+Select U.UserID,U.UserName,U.DepartmentID,U.OrderID,D.DepartmentName,D.AncestorName,D.OrderStr,B.ReadUserID,B.ReadDate
+Into #ReadLog
+From System_Users U
+Left Join (
+    Select ReadUserID,Max(ReadDate) As ReadDate From Office_ReadLog
+    Where CID=@RelateID And DataTable=@TableName
+    Group By ReadUserID
+) B On U.UserID=B.ReadUserID
+Left Join System_Department D On U.DepartmentID=D.DepartmentID
+Where U.UserStatus=1 And IsNull(U.Account,'')<>''
+And (Exists(Select 1 From @Temp Where TypeID=0)
+    Or U.UserID IN(Select CID From @Temp Where TypeID=1)
+    Or U.DepartmentID IN(Select CID From @Temp Where TypeID=2)
+    Or U.UserID IN(Select UserID From System_RoleUser Where RoleID IN(Select CID From @Temp Where TypeID=3)))
+And ((@Flag='1' And B.ReadUserID Is Not Null) Or (@Flag='2' And B.ReadUserID Is Null) Or @Flag Not IN('1','2'))
+Select Count(*) As AllTotalCount From #ReadLog
+Select * From (
+    Select ROW_NUMBER() over(Order By R.OrderStr,R.OrderID,R.UserID) As RowNum,R.* From #ReadLog R
+) T
+Where RowNum Between @PageSize*(@PageNum-1)+1 And @PageSize*@PageNum
+Order By RowNum
+GO
+-- 发文阅读次数（ReadLog.QueryReadCount）：每篇已发出的发文被阅读的次数，多者在前
+CREATE PROCEDURE Proc_DocReadCount
+    @Title varchar(200) = '',
+    @ClassID varchar(20) = '',
+    @StartDate varchar(20) = '',
+    @EndDate varchar(20) = ''
+AS
+Select A.ID,A.DocCode,A.Title,A.SendDate,A.Hits,U.UserName As SendUserName,
+    (Select Count(*) From Office_ReadLog Where DataTable='Office_Document' And CID=A.ID) As ReadCount
+From Office_Document A
+Left Join System_Users U On A.CreateUserID=U.UserID
+Where IsNull(A.Status,0) Not IN (0)
+And (@Title='' Or A.Title Like '%'+@Title+'%')
+And (@ClassID='' Or A.ClassID=@ClassID)
+And (@StartDate='' Or Convert(varchar(10),A.SendDate,120)>=@StartDate)
+And (@EndDate='' Or Convert(varchar(10),A.SendDate,120)<=@EndDate)
+Order By ReadCount Desc,A.ID Desc
+GO

@@ -126,7 +126,7 @@ Where MobilePhone<>'' And UserStatus='1' And A.UserID IN(
           Select CID From Office_RelateUser  WITH(NOLOCK) Where RelateID=" + PublicFuction.CNullToInt64(RelateID) + " And TypeID=2 And TableName like '" + SqlText(TableName) + @"%'
       ) 
       UNION 
-      Select UserID From System_Roles  WITH(NOLOCK) Where RoleID IN(
+      Select UserID From System_RoleUser  WITH(NOLOCK) Where RoleID IN(
           Select CID From Office_RelateUser  WITH(NOLOCK) Where RelateID=" + PublicFuction.CNullToInt64(RelateID) + " And TypeID=3 And TableName like '" + SqlText(TableName) + @"%'
       ) 
 )

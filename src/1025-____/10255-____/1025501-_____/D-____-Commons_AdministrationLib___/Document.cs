@@ -235,13 +235,13 @@ Where
  Select RelateID From Office_RelateUser  WITH(NOLOCK) Where TableName IN ('Office_Document_C','Office_Document_M') And TypeID=1 And CID=@UserID 
 Union 
 select RelateID from Office_RelateUser WITH(NOLOCK) where 
-TypeID=2 and CID=@DeptId and  TableName IN ('Office_Document_C','Office_Document_M') and RelateID not in (select RelateID from Office_RelateUser WITH(NOLOCK) where TypeID=3)
+TypeID=2 and CID=@DeptId and  TableName IN ('Office_Document_C','Office_Document_M') and RelateID not in (select RelateID from Office_RelateUser WITH(NOLOCK) where TableName like 'Office_Document_%' and TypeID=3)
 Union 
 select RelateID from Office_RelateUser WITH(NOLOCK) where 
-TypeID=3 and CID=@PostId and  TableName IN ('Office_Document_C','Office_Document_M') and RelateID not in (select RelateID from Office_RelateUser WITH(NOLOCK) where TypeID=2)
+TypeID=3 and CID=@PostId and  TableName IN ('Office_Document_C','Office_Document_M') and RelateID not in (select RelateID from Office_RelateUser WITH(NOLOCK) where TableName like 'Office_Document_%' and TypeID=2)
 Union 
 select RelateID from Office_RelateUser WITH(NOLOCK) where 
-TypeID=3 and CID=@PostId and  TableName IN ('Office_Document_C','Office_Document_M') and RelateID in (select RelateID from Office_RelateUser WITH(NOLOCK) where TypeID=2 and CID=@DeptId)
+TypeID=3 and CID=@PostId and  TableName IN ('Office_Document_C','Office_Document_M') and RelateID in (select RelateID from Office_RelateUser WITH(NOLOCK) where TableName like 'Office_Document_%' and TypeID=2 and CID=@DeptId)
      )
  And A.ID Not IN (
      Select CID From Office_UserDelete WITH(NOLOCK) Where TableName='Office_Document' And  UserID=@UserID 
@@ -295,7 +295,7 @@ if(depChange.Year>1900 && depChange.Year<9999){
         /// <returns></returns>
         public DataTable query(string Condition)
         {
-            string strSql = @"Declare @UserID bigint 
+            string strSql = @"Declare @UserID bigint Set @UserID=" + SystemUsers.UserID + @"
  Select A.*,
 IsNull(R.ReadNum,0) as ReadNum, IsNull(DC.CommentNum,0) CommentNum, 
  IsNull(DCR.NotCommentReadNum,0) As NotCommentReadNum,U.UserName SendUserName,
