@@ -37,6 +37,7 @@ namespace SqlServerStandIn
         private object identity = DBNull.Value;
         private int tranCount, seq;
         private HashSet<string> functions;
+        private readonly Dictionary<string, bool> identityTables = new Dictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
 
         public readonly List<DataTable> Results = new List<DataTable>();
         public int RowsAffected = -1;
@@ -360,10 +361,21 @@ namespace SqlServerStandIn
             int changed = Exec(Render(t, scope, args), args);
             rowCount = changed;
             RowsAffected = Math.Max(RowsAffected, 0) + changed;
-            if (target != null && (target.Kind == TokenKind.Word || target.Kind == TokenKind.Ident)
-                && Query("SELECT 1 FROM sqlite_master WHERE type='table' AND name=@n AND sql LIKE '%AUTOINCREMENT%'",
-                    new Dictionary<string, object> { { "@n", target.Text } }).Rows.Count > 0)
+            if (target != null && (target.Kind == TokenKind.Word || target.Kind == TokenKind.Ident) && HasIdentity(target.Text))
                 identity = Query("SELECT last_insert_rowid()", null).Rows[0][0];
+        }
+
+        /// <summary>Whether the table has an IDENTITY column; asked once a table per command.</summary>
+        private bool HasIdentity(string table)
+        {
+            bool has;
+            if (!identityTables.TryGetValue(table, out has))
+            {
+                has = Query("SELECT 1 FROM sqlite_master WHERE type='table' AND name=@n AND sql LIKE '%AUTOINCREMENT%'",
+                    new Dictionary<string, object> { { "@n", table } }).Rows.Count > 0;
+                identityTables[table] = has;
+            }
+            return has;
         }
 
         /// <summary>CREATE TABLE with SQL Server's column types; t[open] is the '(' of the column list.</summary>
@@ -448,8 +460,7 @@ namespace SqlServerStandIn
 
         private Module LoadModule(string name, string type)
         {
-            bool exists = Query("SELECT 1 FROM sqlite_master WHERE name='" + ModuleTable + "'", null).Rows.Count > 0;
-            DataTable dt = exists ? Query("SELECT body FROM " + ModuleTable + " WHERE name=@n AND type=@t",
+            DataTable dt = ModulesExist() ? Query("SELECT body FROM " + ModuleTable + " WHERE name=@n AND type=@t",
                 new Dictionary<string, object> { { "@n", name }, { "@t", type } }) : new DataTable();
             if (dt.Rows.Count == 0)
                 throw new TsqlException("Could not find stored procedure '" + name + "'.");
@@ -605,12 +616,17 @@ namespace SqlServerStandIn
             return sb.ToString();
         }
 
+        private bool ModulesExist()
+        {
+            return Query("SELECT 1 FROM sqlite_master WHERE name='" + ModuleTable + "'", null).Rows.Count > 0;
+        }
+
         private bool IsFunction(string name)
         {
             if (functions == null)
             {
                 functions = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-                if (Query("SELECT 1 FROM sqlite_master WHERE name='" + ModuleTable + "'", null).Rows.Count > 0)
+                if (ModulesExist())
                     foreach (DataRow r in Query("SELECT name FROM " + ModuleTable + " WHERE type='FUNCTION'", null).Rows)
                         functions.Add((string)r[0]);
             }
