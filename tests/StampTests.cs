@@ -45,12 +45,15 @@ namespace AdministrationLib.Tests
             foreach (string name in new[] { "登记-甲", "登记-乙", "登记-丙" })
                 Assert.Equal(1, manage.Add(new Hashtable { { "StampTypeID", type }, { "StampName", name }, { "Remark", "" }, { "CreateUserId", user }, { "CreateTime", "2026-12-01 09:30:00" } }).Code);
 
+            Assert.True(manage.Add(new Hashtable { { "StampTypeID", "财务" }, { "StampName", "登记-丁" }, { "Remark", "" }, { "CreateUserId", user }, { "CreateTime", "2026-12-01 09:30:00" } }).Code < 0);
+
             long total;
             DataTable page = manage.Query(new Hashtable { { "@StampTypeID", type }, { "@PageSize", "2" }, { "@Page", "1" } }, out total);
             Assert.Equal(3, total);
             Assert.Equal("登记-甲", page.Rows.Cast<DataRow>().Single()["StampName"]);
             Assert.Equal("登记-类别", page.Rows[0]["StampTypeName"]);
 
+            Assert.Equal(3, manage.Query(new Hashtable { { "@StampName", "登记-" } }, out total).Rows.Count);
             string ids = string.Join(",", manage.Query(new Hashtable { { "@StampName", "登记-" } }, out total).Rows.Cast<DataRow>().Where(r => !"登记-乙".Equals(r["StampName"])).Select(r => r["ID"]));
             Assert.Equal(2, manage.Del(ids).Code);
             page = manage.Query(new Hashtable { { "@StampName", "登记-" } }, out total);

@@ -358,7 +358,17 @@ namespace SqlServerStandIn
                 t.Insert(1, new Token(TokenKind.Word, "FROM"));
             }
             Dictionary<string, object> args = new Dictionary<string, object>();
-            int changed = Exec(Render(t, scope, args), args);
+            // Outside a transaction a failed statement leaves nothing behind, as in SQL Server.
+            bool alone = tranCount == 0;
+            if (alone) Exec("SAVEPOINT tsql_statement", null);
+            int changed;
+            try { changed = Exec(Render(t, scope, args), args); }
+            catch (Exception)
+            {
+                if (alone) Exec("ROLLBACK TO tsql_statement; RELEASE tsql_statement", null);
+                throw;
+            }
+            if (alone) Exec("RELEASE tsql_statement", null);
             rowCount = changed;
             RowsAffected = Math.Max(RowsAffected, 0) + changed;
             if (target != null && (target.Kind == TokenKind.Word || target.Kind == TokenKind.Ident) && HasIdentity(target.Text))
