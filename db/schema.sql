@@ -477,7 +477,7 @@ Where (Not Exists(Select 1 From Office_RelateUser B WITH(NOLOCK) Where B.TableNa
 	Or (B.TypeID=2 And B.CID IN(Select DepartmentID From System_Users WITH(NOLOCK) Where UserID=@UserID))
 	Or (B.TypeID=3 And B.CID IN(Select RoleID From System_RoleUser WITH(NOLOCK) Where UserID=@UserID)))))
  And (@KindID='' Or A.KindID=@KindID)
- And (@Title='' Or A.Title Like '%'+@Title+'%')
+ And (@Title='' Or A.Title Like '%'+Replace(@Title,'''''','''')+'%')
  And (@IsRead<>0 Or Not Exists(Select 1 From Office_ReadLog L WITH(NOLOCK) Where L.DataTable='WEB_Resource' And L.CID=A.ResourceID And L.ReadUserID=@UserID))
 ) T Where RowIndex Between @PageSize*@Page+1 And @PageSize*(@Page+1)
 Order By RowIndex
@@ -492,17 +492,32 @@ Select A.* From WEB_ResourceKind A WITH(NOLOCK)
 Where A.ManageLevel=@ManageLevel And (@KindID='' Or A.KindID=@KindID)
 Order By IsNull(A.OrderID,999999),A.ID
 GO
--- Contact.Query(ht): the user's own contacts and the public ones, by @Keyword.
+-- Contact.Query(ht): the user's own contacts and the public ones, by @Keyword (escaped by Hashtable2Pl);
+-- a company contact (IsInner=1) shows the name, phones and department of its staff record, as Contact.Query(string).
 CREATE PROCEDURE Office_Contact_Search
     @UserID bigint,
     @Keyword nvarchar(100) = ''
 AS
-Select A.*,Case When A.Sex=0 Then '男' When A.Sex=1 Then '女' Else '' End As SexName,
+Set @Keyword=Replace(@Keyword,'''''','''')
+Select * From (
+Select A.ID,A.Sex,A.Appellation,A.Jobs,A.Fax,A.Email,A.Company,A.Address,A.Zip,A.HttpAddress,A.Remark,A.IsPublic,A.IsInner,A.CreateUserID,A.CreateDate,
+ Case When A.IsInner=1 Then U.UserName Else A.UserName End As UserName,
+ Case When A.IsInner=1 Then D.DepartmentName Else A.Department End As Department,
+ Case When A.IsInner=1 Then U.MobilePhone Else A.MobilePhone End As MobilePhone,
+ Case When A.IsInner=1 Then U.MobileCutty Else A.MobileCutty End As MobileCutty,
+ Case When A.IsInner=1 Then U.OfficePhone Else A.OfficePhone End As OfficePhone,
+ Case When A.IsInner=1 Then U.HomePhone Else A.HomePhone End As HomePhone,
+ Case When A.IsInner=1 Then U.OtherPhone Else A.OtherPhone End As OtherPhone,
+ Case When A.Sex=0 Then '男' When A.Sex=1 Then '女' Else '' End As SexName,
  Case When A.IsInner=1 Then '公司' Else '私人' End As InnerName
 From Office_Contact A WITH(NOLOCK)
-Where (A.CreateUserID=@UserID Or A.IsPublic=1)
- And (@Keyword='' Or A.UserName Like '%'+@Keyword+'%' Or A.MobilePhone Like '%'+@Keyword+'%'
-  Or A.OfficePhone Like '%'+@Keyword+'%' Or A.Company Like '%'+@Keyword+'%')
+ Left Join System_Users U WITH(NOLOCK) On A.IsInner=1 And A.CreateUserID=U.UserID
+ Left Join System_Department D WITH(NOLOCK) On U.DepartmentID=D.DepartmentID
+Where A.CreateUserID=@UserID Or A.IsPublic=1
+) A
+Where @Keyword='' Or A.UserName Like '%'+@Keyword+'%' Or A.Department Like '%'+@Keyword+'%' Or A.Company Like '%'+@Keyword+'%'
+ Or A.MobilePhone Like '%'+@Keyword+'%' Or A.MobileCutty Like '%'+@Keyword+'%' Or A.OfficePhone Like '%'+@Keyword+'%'
+ Or A.HomePhone Like '%'+@Keyword+'%' Or A.OtherPhone Like '%'+@Keyword+'%'
 Order By A.ID Desc
 GO
 

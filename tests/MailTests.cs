@@ -44,6 +44,10 @@ namespace AdministrationLib.Tests
             Assert.Equal("1|2|1", Db.Scalar("Select Convert(varchar(5),MainUser)+'|'+Convert(varchar(5),MinorUser)+'|'+Convert(varchar(5),FileCount) From Office_Mail Where ID=" + id));
             Assert.Equal(1L, Db.Scalar("Select Count(*) From System_File F, Office_Mail M Where F.FileID=M.FileID And M.ID=" + id));
             Assert.Equal(a + "," + b + "," + c, Users(Db.Query("Select ToUserID From System_TimeMessage Where TypeID='100522' And WorkID=" + id + " Order By ToUserID"), "ToUserID"));
+            long fileId = System.Convert.ToInt64(Mail(id, "FileID"));
+            Db.Query("Insert Into System_File(FileID,FileName,CreateUserID) Values(" + fileId + ",'b.doc'," + s + ")");
+            mail.SetFileNum(fileId);
+            Assert.Equal(2L, Mail(id, "FileCount"));
 
             // 编辑也按编号 MainUserID 改写收件人（原先读姓名 MainUser，收件人成了 UserID 0）
             Hashtable ht = new Hashtable { { "Title", "会议改期" }, { "MainUser", "名字" }, { "MainUserID", c.ToString() }, { "MinorUserID", "" }, { "Status", "1" } };
@@ -104,6 +108,9 @@ namespace AdministrationLib.Tests
             Assert.Equal(2, new ReadLog().Query(id, 0).Rows.Count);
 
             Db.Login(b);
+            new Mail.Mail().Hits(id);
+            Assert.Equal(3L, Mail(id, "Hits"));
+            Assert.Equal("1|浏览邮件后取消提醒", Db.Scalar("Select Convert(varchar(5),IsRead)+'|'+Remark From System_TimeMessage Where TypeID='100522' And WorkID=" + id + " And ToUserID=" + b));
             Assert.Equal(100, new Mail.Mail().ReadAll().Code);
             Assert.Equal(0L, Db.Scalar("Select Count(*) From Office_MailUser Where UserID=" + b + " And IsNull(ReadCount,0)=0"));
         }

@@ -36,7 +36,7 @@ namespace AdministrationLib.Tests
             long dep = Db.NewDepartment("nw-dep"), role = Convert.ToInt64(Db.Scalar("Insert Into System_Roles(RoleName) Values('nw-role') \nSelect SCOPE_IDENTITY()"));
             long u = Db.NewUser("nw-u", dep), x = Db.NewUser("nw-x");
             Db.Query("Insert Into System_RoleUser(RoleID,UserID) Values(" + role + "," + x + ")");
-            long all = AddResource("nw-k", "all"), byDep = AddResource("nw-k", "dep", "2," + dep), byUser = AddResource("nw-k", "user", "1," + x),
+            long all = AddResource("nw-k", "all"), byDep = AddResource("nw-k", "dep", "2," + dep), byUser = AddResource("nw-k", "It''s user", "1," + x),
                 byRole = AddResource("nw-k", "role", "3," + role), toAll = AddResource("nw-k", "toAll", "0,0");
 
             Db.Login(u);
@@ -53,7 +53,8 @@ namespace AdministrationLib.Tests
             Assert.Equal("1", r.getResource(all).Rows[0]["ReadCount"].ToString());
 
             Db.Login(x);
-            Assert.Equal(new[] { "toAll", "role", "user", "all" }, Col(Resources("nw-k", 0), "Title"));
+            Assert.Equal(new[] { "toAll", "role", "It's user", "all" }, Col(Resources("nw-k", 0), "Title"));
+            Assert.Equal(new[] { "It's user" }, Col(r.Query(new Hashtable { { "@Title", "It's" } }), "Title"));
             Assert.Single(r.getResource(byRole).Rows);
             Assert.Empty(r.getResource(byDep).Rows);
             DataTable second = new Resource().Query(new Hashtable { { "@KindID", "nw-k" }, { "@PageSize", 3 }, { "@Page", 1 } });
@@ -92,6 +93,8 @@ namespace AdministrationLib.Tests
             Assert.Equal(1, c.upInfo(new Hashtable { { "Remark", "nw-r" } }, pub));
             Assert.Equal(new[] { pub, own }, Col(c.Query(new Hashtable { { "@Keyword", "139000" } }), "ID"));
             Assert.Equal("女", c.Query(new Hashtable { { "@Keyword", "3333" } }).Rows[0]["SexName"]);
+            Assert.Equal(1, c.add("nw-O'Brien", "0", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "0"));
+            Assert.Equal(new[] { "nw-O'Brien" }, Col(c.Query(new Hashtable { { "@Keyword", "O'Brien" } }), "UserName"));
 
             Db.Login(v);
             Assert.Equal(new[] { pub }, Col(c.Query(new Hashtable { { "@Keyword", "139000" } }), "ID"));
@@ -113,6 +116,7 @@ namespace AdministrationLib.Tests
             Db.Login(v);
             Contact c = new Contact();
             Assert.Equal(new[] { "nw-in" }, Col(c.Query(dep.ToString(), "7777"), "UserName"));
+            Assert.Equal("nw-cdep|137-7777-0001/1", string.Join("|", c.Query(new Hashtable { { "@Keyword", "7777" } }).Rows.Cast<DataRow>().Select(row => row["Department"] + "|" + row["MobilePhone"])));
             Assert.Empty(c.Query(other.ToString(), "7777").Rows);
             int total;
             Assert.Equal(new[] { u.ToString() }, Col(c.Query("13777770001", 10, 0, out total), "UserID"));

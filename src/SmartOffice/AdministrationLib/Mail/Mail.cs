@@ -42,14 +42,14 @@ End
 
         public void Hits(long ID)
         {
-            string sql=@" Update Office_Document Set Hits=IsNull(Hits,0)+1 Where ID=" + ID.ToString(); ;
+            string sql=@" Update Office_Mail Set Hits=IsNull(Hits,0)+1 Where ID=" + ID.ToString(); ;
             if (HttpContext.Current.Session["UserID"]!=null)
             {
                 sql=sql+@" 
  Update System_TimeMessage 
- Set IsWake=1,IsRead=1,Remark=IsNull(Remark,'')+'浏览发文后取消提醒' 
+ Set IsWake=1,IsRead=1,Remark=IsNull(Remark,'')+'浏览邮件后取消提醒' 
  Where ToUserID=" + HttpContext.Current.Session["UserID"].ToString() + @"  
-And TypeID='10052010' And WorkID=" + ID.ToString() + @" And (IsNull(IsWake,0)=0 Or IsNull(IsRead,0)=0  )   
+And TypeID='100522' And WorkID=" + ID.ToString() + @" And (IsNull(IsWake,0)=0 Or IsNull(IsRead,0)=0  )   
 ";
             }
             DataSource.Execute(sql);
@@ -59,8 +59,8 @@ And TypeID='10052010' And WorkID=" + ID.ToString() + @" And (IsNull(IsWake,0)=0 
         {
             StringBuilder sql = new StringBuilder();
             sql.Append("Declare @FileNum int ,@FileID bigint \n"+
-                "Select @FileID=" + FileID.ToString()  +" \n Select @FileNum=Count(*) From System_File Where FileID =@FileID\n " + @" Update Office_Document 
-Set FileNum=IsNull(@FileNum,0) 
+                "Select @FileID=" + FileID.ToString()  +" \n Select @FileNum=Count(*) From System_File Where FileID =@FileID\n " + @" Update Office_Mail 
+Set FileCount=IsNull(@FileNum,0) 
 Where FileID=@FileID 
 ");
 
