@@ -53,8 +53,9 @@ namespace AdministrationLib.Tests
             Assert.Equal("登记-甲", page.Rows.Cast<DataRow>().Single()["StampName"]);
             Assert.Equal("登记-类别", page.Rows[0]["StampTypeName"]);
 
-            Assert.Equal(3, manage.Query(new Hashtable { { "@StampName", "登记-" } }, out total).Rows.Count);
-            string ids = string.Join(",", manage.Query(new Hashtable { { "@StampName", "登记-" } }, out total).Rows.Cast<DataRow>().Where(r => !"登记-乙".Equals(r["StampName"])).Select(r => r["ID"]));
+            DataTable named = manage.Query(new Hashtable { { "@StampName", "登记-" } }, out total);
+            Assert.Equal(3, named.Rows.Count);
+            string ids = string.Join(",", named.Rows.Cast<DataRow>().Where(r => !"登记-乙".Equals(r["StampName"])).Select(r => r["ID"]));
             Assert.Equal(2, manage.Del(ids).Code);
             page = manage.Query(new Hashtable { { "@StampName", "登记-" } }, out total);
             Assert.Equal(1, total);
