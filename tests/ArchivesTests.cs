@@ -59,7 +59,8 @@ namespace AdministrationLib.Tests
             Assert.Equal("卷-类别", found["ArchivesName"]);
             Assert.Equal(1L, found["filecount"]);
             Assert.Equal(1L, rolls.findRoll1(" And a.RollID=" + roll).Rows[0]["filecount"]);
-            Assert.Equal(roll, rolls.findByFileCondition(" Where 1=1", type, "F-卷-甲-文件", "甲", "办公室", "合同").Rows.Cast<DataRow>().Single()["RollID"].ToString());
+            Assert.Equal(roll, rolls.findByFileCondition(null, type, "F-卷-甲-文件", "甲", "办公室", "合同").Rows.Cast<DataRow>().Single()["RollID"].ToString());
+            Assert.Empty(rolls.findByFileCondition(null, type, null, "不存在", null, null).Rows);
             Assert.Empty(rolls.findByRollCondition(null, type, "不存在", null).Rows);
 
             string id = rolls.findRoll(" And a.RollID=" + roll).Rows[0]["ID"].ToString();

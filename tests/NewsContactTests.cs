@@ -165,6 +165,11 @@ namespace AdministrationLib.Tests
             Db.Login(u);
             Assert.Equal(1, g.Delete(id));
             Assert.Equal(new[] { "nw-g2" }, Col(g.MyGroup(null), "Name"));
+
+            // 删除最新的群组后再增加：返回的是新群组的 ID
+            Assert.Equal(1, g.Delete(g.add("nw-g3", "System_Users", "0").ToString()));
+            long g4 = g.add("nw-g4", "System_Users", "0");
+            Assert.Equal(Db.Scalar("Select ID From System_Group Where [Name]='nw-g4'"), g4);
         }
     }
 }

@@ -86,6 +86,8 @@ namespace AdministrationLib.Tests
             Db.Query("Update Administration_StampType Set StyleID='印章样式' Where StampTypeID IN(" + root + "," + child + ")");
             Assert.Equal(2, set.queryAll("印章样式").Rows.Count);
             Assert.Equal(root, new StampTypeTree("印章样式").findParentById(child).StampTypeID);
+            Db.Query("Update Administration_StampType Set StyleID='Men''s' Where StampTypeID=" + child);
+            Assert.Equal(child, set.queryAll("Men's").Rows[0]["StampTypeID"].ToString());
         }
 
         [Fact]

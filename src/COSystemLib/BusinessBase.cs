@@ -35,7 +35,7 @@ namespace COSystemLib
         }
 
         /// <summary>
-        /// 最近一次查询的结果
+        /// 最近一次查询的结果；增加记录后为新记录的标识
         /// </summary>
         public DataTable Datatable
         {
@@ -87,8 +87,8 @@ namespace COSystemLib
                 case OperatorType.Add:
                 case OperatorType.ADD:
                 case OperatorType.Insert:
-                    sql = "INSERT INTO " + TableName + " (" + columns + ") VALUES (" + values + ")";
-                    break;
+                    // 新记录的标识随结果返回到 Datatable
+                    return submit("INSERT INTO " + TableName + " (" + columns + ") VALUES (" + values + ")\nSELECT SCOPE_IDENTITY()", type);
                 case OperatorType.Update:
                 case OperatorType.UPDATE:
                 case OperatorType.Modify:

@@ -303,7 +303,7 @@ Delete System_Group Where ID IN(" + FormatIdList(CID) + @") And CreateUserID IN(
             this.Parameters.addParameter("@Name", GroupName);
             this.Parameters.addParameter("@TableName", TableName);
             this.Parameters.addParameter("@IsPublic", IsPublic);
-            this.Parameters.addConditions("AND", "ID=" + ID);
+            this.Parameters.addConditions("AND", "ID=" + PublicFuction.CNullToInt64(ID));
             return this.submit(OperatorType.Modify, LoggerType.Save);
         }
 
@@ -317,7 +317,6 @@ Delete System_Group Where ID IN(" + FormatIdList(CID) + @") And CreateUserID IN(
         /// <returns>增加的结果</returns>
         public int add(string GroupName, string TableName, string IsPublic)
         {
-            long MaxID = (getMaxBusinessId() + 1);
             this.Parameters.addParameter("@Name", GroupName);
             this.Parameters.addParameter("@TableName", TableName);
             this.Parameters.addParameter("@IsPublic", IsPublic);
@@ -326,7 +325,7 @@ Delete System_Group Where ID IN(" + FormatIdList(CID) + @") And CreateUserID IN(
             int intCode = this.submit(OperatorType.Add, LoggerType.Save);
             if (intCode > 0)
             {
-                return PublicFuction.CNullToInt(MaxID);
+                return PublicFuction.CNullToInt(this.Datatable.Rows[0][0]);
             }
             else
             {

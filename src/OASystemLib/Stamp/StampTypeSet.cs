@@ -127,7 +127,7 @@ select * from Administration_StampType Where StampTypeID=@ID
 ";
             if (StyleCatalog != null && !StyleCatalog.Equals(""))
             {
-                strQuery = strQuery + " Where StyleID IN('" + StyleCatalog.Trim() + "') \n";
+                strQuery = strQuery + " Where StyleID IN(" + PublicFuction.FormatStrIN(StyleCatalog.Trim()) + ") \n";
             }
             strQuery = strQuery + " ORDER BY LayerID,OrderID";
 
@@ -205,7 +205,7 @@ select * from Administration_StampType Where StampTypeID=@ID
             this.Parameters.addParameter("@FatherID", FatherID);
             this.Parameters.addParameter("@LayerID", layerid.ToString());
             this.Parameters.addParameter("@OrderID", OrderID);
-            this.Parameters.addParameter("@Flag", "00000000");
+            this.Parameters.addParameter("@Flag", String.IsNullOrEmpty(Flag) ? "00000000" : Flag);
             return this.submit(OperatorType.Add);
         }
 

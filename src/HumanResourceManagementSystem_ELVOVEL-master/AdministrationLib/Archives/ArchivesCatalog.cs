@@ -47,9 +47,11 @@ namespace AdministrationLib.Archives
                 string summary)
         {
             Base.ReturnCode code = null;            
-            string sql = " DECLARE @archivesId  bigint \n DECLARE @layer  int \n SELECT @archivesId = ISNULL(MAX(archivesId),0)+1 FROM " + TableName + "\n SELECT @layer = layer + 1 FROM " + TableName + " WHERE archivesId = "+fatherArchivesID+"\n SELECT archivesId = @archivesId ,layer = @layer";
+            string sql = " DECLARE @archivesId  bigint \n DECLARE @layer  int \n SELECT @archivesId = ISNULL(MAX(archivesId),0)+1 FROM " + TableName + "\n SELECT @layer = layer + 1 FROM " + TableName + " WHERE archivesId = @fatherArchivesID\n SELECT archivesId = @archivesId ,layer = @layer";
+            Base.ParameterList pl = new Base.ParameterList();
+            pl.addParameter("@fatherArchivesID", System.Data.SqlDbType.BigInt, 0, fatherArchivesID);
             System.Data.DataTable dtm = new System.Data.DataTable();
-            code = DataSource.Query(sql, null, dtm);
+            code = DataSource.Query(sql, pl, dtm);
             int intreturn = code.Code;
             if (intreturn > 0)
             {
@@ -74,7 +76,7 @@ namespace AdministrationLib.Archives
         #region 删除档案目录纪录
         public int delete(string archivesId)
         {
-            this.Parameters.addConditions("AND", "archivesId=" + Convert.ToString(archivesId));
+            this.Parameters.addConditions("AND", "archivesId=" + Base.PublicFuction.CNullToInt64(archivesId));
             return this.submit(OperatorType.Delete);
         }
         #endregion
@@ -86,7 +88,7 @@ namespace AdministrationLib.Archives
             string archivesId)
         {
             this.Parameters.addParameter("@archivesName", archivesName);      
-            this.Parameters.addConditions("AND", "archivesId=" + Convert.ToString(archivesId));
+            this.Parameters.addConditions("AND", "archivesId=" + Base.PublicFuction.CNullToInt64(archivesId));
             return this.submit(OperatorType.Update);
         }
         #endregion

@@ -234,7 +234,7 @@ namespace AdministrationLib.Archives
         #region 删除档案文件信息纪录
         public int delete(string Id)
         {
-            this.Parameters.addConditions("AND", "Id=" + Id);
+            this.Parameters.addConditions("AND", "Id=" + Base.PublicFuction.CNullToInt64(Id));
             return this.submit(OperatorType.Delete);
         }
 
@@ -352,7 +352,7 @@ namespace AdministrationLib.Archives
             {
                 this.Parameters.addParameter("@fileKeyWords", fileKeyWords);
             }
-            this.Parameters.addConditions("AND", "Id=" + Id);
+            this.Parameters.addConditions("AND", "Id=" + Base.PublicFuction.CNullToInt64(Id));
             return this.submit(OperatorType.Update,LoggerType.Operation );
         }
         #endregion

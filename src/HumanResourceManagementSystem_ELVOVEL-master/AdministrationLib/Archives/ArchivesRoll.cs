@@ -56,7 +56,7 @@ namespace AdministrationLib.Archives
 
         public System.Data.DataTable findRoll1(string Condition)
         {
-            string sql = " select a.RollNum,a.ArchivesNum,c.AncestorName,a.RollTitle,a.RollDate,a.RollPerson,a.ID,a.RollID,f.RollID as frollId,COUNT(1) as filecount,min(f.FileDate) minFileDate,MAX(f.FileDate) maxFileDate \nfrom Administration_Archives_Roll a \nleft join Administration_Archives_File f on a.RollID = f.RollID \n left join Administration_Archives c on a.RollType = c.ArchivesID \n Where 1=1 ";
+            string sql = " select a.RollNum,a.ArchivesNum,c.AncestorName,a.RollTitle,a.RollDate,a.RollPerson,a.ID,a.RollID,f.RollID as frollId,COUNT(f.ID) as filecount,min(f.FileDate) minFileDate,MAX(f.FileDate) maxFileDate \nfrom Administration_Archives_Roll a \nleft join Administration_Archives_File f on a.RollID = f.RollID \n left join Administration_Archives c on a.RollType = c.ArchivesID \n Where 1=1 ";
             if (Condition != null)
             {
                 sql += Condition + "\n";
@@ -81,7 +81,7 @@ namespace AdministrationLib.Archives
         /// <returns></returns>
         public DataTable findByFileCondition(string condition, string rollType, string fileNum, string fileTitle, string fileDuty, string fileKeyWords)
         {
-            string sql = "  select distinct a.* from Administration_Archives_Roll a   left join Administration_Archives_File b on a.rollId=b.rollId  ";
+            string sql = "  select distinct a.* from Administration_Archives_Roll a   left join Administration_Archives_File b on a.rollId=b.rollId Where 1=1 \n";
             if (condition != null)
             {
                 sql += condition + "\n";
@@ -253,9 +253,11 @@ namespace AdministrationLib.Archives
         public int delete(string rollId)
         {
             System.Text.StringBuilder delSql = new System.Text.StringBuilder();
-            delSql.Append("Begin Transaction \nDELETE FROM Administration_Archives_File WHERE RollID =" + rollId + "\nDELETE FROM Administration_Archives_Roll WHERE RollID=" + rollId + "\nCommit Transaction");
+            delSql.Append("Begin Transaction \nDELETE FROM Administration_Archives_File WHERE RollID =@rollId\nDELETE FROM Administration_Archives_Roll WHERE RollID=@rollId\nCommit Transaction");
+            Base.ParameterList pl = new Base.ParameterList();
+            pl.addParameter("@rollId", SqlDbType.BigInt, 0, rollId);
             DataTable table = new DataTable();
-            COSystemLib.Base.ReturnCode rc = DataSource.Query(delSql.ToString(), null, table);
+            COSystemLib.Base.ReturnCode rc = DataSource.Query(delSql.ToString(), pl, table);
             return rc.Code;
         }
 
@@ -385,7 +387,7 @@ namespace AdministrationLib.Archives
                 this.Parameters.addParameter("@rollRemark", rollRemark);
             }
        
-            this.Parameters.addConditions("AND", "Id=" + Id);
+            this.Parameters.addConditions("AND", "Id=" + Base.PublicFuction.CNullToInt64(Id));
             return this.submit(OperatorType.Update);
         }
         #endregion
@@ -544,7 +546,7 @@ namespace AdministrationLib.Archives
             this.Parameters.addParameter("@Number", Base.PublicFuction.CNullToStr(Number));
 
        
-            this.Parameters.addConditions("AND", "Id=" + Id);
+            this.Parameters.addConditions("AND", "Id=" + Base.PublicFuction.CNullToInt64(Id));
             return this.submit(OperatorType.Update);
         }
         #endregion
