@@ -214,6 +214,10 @@ namespace AdministrationLib.Tests
             string name;
             Assert.Equal(dept.ToString(), ru.getRelateID(rid.ToString(), "Office_Rule", "2", out name));
             Assert.Equal("相关部门", name);
+            Assert.Equal(role.ToString(), ru.getRelateID(rid.ToString(), "Office_Rule", "3", out name));
+            Assert.Equal("相关角色", name);
+            ru.getRelateID(rid.ToString(), "Office_Rule", "", out name);
+            Assert.Equal("相关员工,相关部门,相关角色", name);
             Assert.Equal(new[] { u1, u2 }, ru.getRelateUserMobile("9201", "Office_Rule").Rows.Cast<DataRow>().Select(x => (long)x["UserID"]).OrderBy(x => x));
             System.Func<DataTable, string[]> relateNames = t => t.Rows.Cast<DataRow>().Select(x => x["RelateName"].ToString()).ToArray();
             string[] all = { "相关员工", "相关部门", "相关角色" };

@@ -36,7 +36,7 @@ namespace AdministrationLib.Tests
         {
             long s = Db.NewUser("mail-s1"), a = Db.NewUser("mail-a1"), b = Db.NewUser("mail-b1"), c = Db.NewUser("mail-c1");
             Db.Query("Insert Into System_File(FileID,FileName,CreateUserID) Values(0,'a.doc'," + s + ")");
-            long id = Send(s, a + "," + b, b + "," + c, "会议通知", "1", "1");
+            long id = Send(s, a + "," + b, b + "," + c, "会议通知()", "1", "1");
 
             Mail.Mail mail = new Mail.Mail();
             Assert.Equal(a + "," + b, Users(mail.MailUser(id, 1)));
@@ -50,11 +50,11 @@ namespace AdministrationLib.Tests
             Assert.Equal(2L, Mail(id, "FileCount"));
 
             // 编辑也按编号 MainUserID 改写收件人（原先读姓名 MainUser，收件人成了 UserID 0）
-            Hashtable ht = new Hashtable { { "Title", "会议改期" }, { "MainUser", "名字" }, { "MainUserID", c.ToString() }, { "MinorUserID", "" }, { "Status", "1" } };
+            Hashtable ht = new Hashtable { { "Title", "会议改期()" }, { "MainUser", "名字" }, { "MainUserID", c.ToString() }, { "MinorUserID", "" }, { "Status", "1" } };
             Assert.True(mail.Edit(ht, id).Code >= 0);
             Assert.Equal(c.ToString(), Users(mail.MailUser(id, 1)));
             Assert.Empty(mail.MailUser(id, 2).Rows);
-            Assert.Equal("会议改期", Mail(id, "Title"));
+            Assert.Equal("会议改期()", Mail(id, "Title"));
             Assert.Equal(s.ToString(), Users(mail.GetMail(id), "CreateUserID"));
         }
 

@@ -18,9 +18,11 @@ namespace COSystemLib.Ado
         /// </summary>
         public long getFileId()
         {
-            string sql = @"Declare @FileID bigint 
-Select @FileID=IsNull(Max(ID),0)+1 From (Select FileID As ID From System_File Union Select ID From System_FileID) A 
+            string sql = @"Begin Transaction 
+Declare @FileID bigint 
+Select @FileID=IsNull(Max(ID),0)+1 From (Select FileID As ID From System_File Union Select ID From System_FileID WITH(UPDLOCK,HOLDLOCK)) A 
 Insert Into System_FileID(ID,UserID,CreateDate) Values(@FileID," + SystemUsers.UserID + @",GetDate()) 
+Commit Transaction 
 Select @FileID";
             DataTable dt = new DataTable();
             DataSource.Query(sql, null, dt);

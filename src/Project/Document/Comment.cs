@@ -70,7 +70,7 @@ namespace AdministrationLib.Document
             pl.addParameter("@TableName", SqlDbType.NVarChar, 0, TableName ?? string.Empty);
             pl.addParameter("@Content", SqlDbType.NVarChar, 0, Content ?? string.Empty);
             ReturnCode Rc = DataSource.QueryDataSet(strSql, pl, dsTmp);
-            ReplyID = PublicFuction.CNullToInt64(dsTmp.Tables[0].Rows[0][0]);
+            ReplyID = dsTmp.Tables.Count > 0 ? PublicFuction.CNullToInt64(dsTmp.Tables[0].Rows[0][0]) : 0;
             return Rc;
         }
         public ReturnCode DeleteReply(Int64 ReplyID)
@@ -113,7 +113,7 @@ namespace AdministrationLib.Document
         public int Update(Int64 ID, string Content, string UserID)
         {
             Parameters.addParameter("@Content", Content);
-            Parameters.addParameter("@CreateUserID", HttpContext.Current.Session["UserID"].ToString());
+            Parameters.addParameter("@CreateUserID", UserID);
             Parameters.addParameter("@CreateDate", DateTime.Now.ToString());
             Parameters.addConditions("AND", "ID=" + ID);
             return submit(OperatorType.Update, LoggerType.System);

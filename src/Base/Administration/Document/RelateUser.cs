@@ -75,7 +75,10 @@ namespace AdministrationLib.Document
                     sql += " Select A.*,D.DepartmentName As RelateName from Office_RelateUser A WITH(NOLOCK)  \r\nLeft Join System_Department D  WITH(NOLOCK) on A.CID=D.DepartmentID \n";
                     break;
                 case "3":
-                    sql += " Select A.*,F.ParamValueName As RelateName from Office_RelateUser A WITH(NOLOCK)  \r\nLeft Join System_ParamValue F  WITH(NOLOCK) on A.CID=F.ParamValue \n";
+                    sql += " Select A.*,R.RoleName As RelateName from Office_RelateUser A WITH(NOLOCK)  \r\nLeft Join System_Roles R  WITH(NOLOCK) on A.CID=R.RoleID \n";
+                    break;
+                default:
+                    sql += " Select A.*,Case When A.TypeID=1 Then U.UserName When A.TypeID=2 Then D.DepartmentName When A.TypeID=3 Then R.RoleName Else '所有人' End As RelateName from Office_RelateUser A WITH(NOLOCK) \r\nLeft Join System_Users U WITH(NOLOCK) On A.TypeID=1 And A.CID=U.UserID \r\nLeft Join System_Department D WITH(NOLOCK) On A.TypeID=2 And A.CID=D.DepartmentID \r\nLeft Join System_Roles R WITH(NOLOCK) On A.TypeID=3 And A.CID=R.RoleID \n";
                     break;
             }
             sql += "Where A.TableName='" + SqlText(TableName) + "'";
@@ -338,7 +341,7 @@ Declare @RID bigint
 Set @RID=1 
 IF Not Exists(Select * From Office_RelateUser Where TableName='" + SqlText(TableName) + @"' And RelateID='" + SqlText(RelateID) + @"') 
   Begin 
-      Select @RID=IsNull(Max(RID),0)+1 From Office_RelateUser 
+      Select @RID=IsNull(Max(RID),0)+1 From Office_RelateUser WITH(UPDLOCK,HOLDLOCK) 
   End 
 Else 
   Begin 

@@ -435,7 +435,7 @@ Insert Into Office_Mail
                 {
                     if (mEnumerator.Value.ToString().Equals("NULL"))
                         sbSecond.Append("NULL,");
-                    else if (mEnumerator.Value.ToString().IndexOf("()") > 0 && mEnumerator.Value.ToString().Length < 20)
+                    else if (mEnumerator.Value.ToString().Equals("GetDate()", StringComparison.OrdinalIgnoreCase))
                         sbSecond.Append(mEnumerator.Value.ToString() + ",");
                     else
                         sbSecond.Append("'" + PublicFuction.CStrToSqlStr(mEnumerator.Value.ToString()) + "',");
@@ -594,7 +594,7 @@ Update Office_Mail Set ");
                 sbSecend.Append("\n [" + mEnumerator.Key.ToString() + "]=");
                 if (!mEnumerator.Value.ToString().Trim().Equals(""))
                 {
-                    if (mEnumerator.Value.ToString().IndexOf("()") > 0 && mEnumerator.Value.ToString().Length < 40)
+                    if (mEnumerator.Value.ToString().Equals("GetDate()", StringComparison.OrdinalIgnoreCase))
                         sbSecend.Append(mEnumerator.Value.ToString() + ",");
                     else
                         sbSecend.Append("'" + PublicFuction.CStrToSqlStr(mEnumerator.Value.ToString()) + "',");
@@ -711,9 +711,10 @@ Update Office_MailUser Set NewComment=Case When IsNull(@LastComment,0)<IsNull(@C
                 pl.addParameter("@UserID", SqlDbType.BigInt, 0 , HttpContext.Current.Session["UserID"].ToString());
                 rc = DataSource.RunProc("Office_Mail_Del", pl);
             }
-            catch
+            catch (Exception err)
             {
-
+                rc.Code = -1;
+                rc.Message = err.Message;
             }
             return rc;
         }

@@ -387,7 +387,7 @@ Where Not Exists (
                     + strSql2.ToString().Substring(0, strSql2.ToString().Length - 1) + ")\n");
             }
             strSql.Append("Select @ID=SCOPE_IDENTITY() \n");
-            strSql.Append("Select @RID_C=IsNull(Max(RID),0)+1 From Office_RelateUser \n");
+            strSql.Append("Select @RID_C=IsNull(Max(RID),0)+1 From Office_RelateUser WITH(UPDLOCK,HOLDLOCK) \n");
             for (int i = 0; i < Crelateuser.Length; i++)
             {
                 if (!Crelateuser[i].Trim().Equals(""))
@@ -403,7 +403,7 @@ Where Not Exists (
                     strSql.Append("Insert Into Office_RelateUser(RID,TableName,RelateID,TypeID,CID)values(@RID_C,'Office_Document_C',@ID,'2','" + Cdepartment[i] + "') \n");
                 }
             }
-            strSql.Append("Select @RID_M=IsNull(Max(RID),0)+1 From Office_RelateUser \n");
+            strSql.Append("Select @RID_M=IsNull(Max(RID),0)+1 From Office_RelateUser WITH(UPDLOCK,HOLDLOCK) \n");
             for (int i = 0; i < Mrelateuser.Length; i++)
             {
                 if (!Mrelateuser[i].Trim().Equals(""))
@@ -479,7 +479,7 @@ Where ID=@ID
             strSql.Append("Begin Transaction \n"
                + "Declare @ID bigint,@RID_C bigint ,@RID_M bigint \n"
                + "Select @ID=ID,@RID_C=ChiefRelateUser,@RID_M=MinorRelateUser From Office_Document Where ID=" + ID + " \n"
-               + "IF (IsNull(@RID_C,0)=0) Select @RID_C=IsNull(Max(RID),0)+1 From Office_RelateUser \n"
+               + "IF (IsNull(@RID_C,0)=0) Select @RID_C=IsNull(Max(RID),0)+1 From Office_RelateUser WITH(UPDLOCK,HOLDLOCK) \n"
                + "Delete Office_RelateUser Where RID=@RID_C \n");
 
             for (int i = 0; i < Crelateuser.Length; i++)
@@ -497,7 +497,7 @@ Where ID=@ID
                     strSql.Append("Insert Into Office_RelateUser(RID,TableName,RelateID,TypeID,CID)values(@RID_C,'Office_Document_C',@ID,'2','" + Cdepartment[i] + "') \n");
                 }
             }
-            strSql.Append("IF (IsNull(@RID_M,0)=0) Select @RID_M=IsNull(Max(RID),0)+1 From Office_RelateUser \n"
+            strSql.Append("IF (IsNull(@RID_M,0)=0) Select @RID_M=IsNull(Max(RID),0)+1 From Office_RelateUser WITH(UPDLOCK,HOLDLOCK) \n"
                 + "Delete Office_RelateUser Where RID=@RID_M \n");
             for (int i = 0; i < Mrelateuser.Length; i++)
             {
@@ -711,7 +711,7 @@ Delete Office_UserDelete Where TableName='Office_Document' And CID=@ID
                     + strSql2.ToString().Substring(0, strSql2.ToString().Length - 1) + ")\n");
             }
             strSql.Append("Select @ID=SCOPE_IDENTITY() \n");
-            strSql.Append("Select @RID_C=IsNull(Max(RID),0)+1 From Office_RelateUser \n");
+            strSql.Append("Select @RID_C=IsNull(Max(RID),0)+1 From Office_RelateUser WITH(UPDLOCK,HOLDLOCK) \n");
             for (int i = 0; i < Crelateuser.Length; i++)
             {
                 if (!Crelateuser[i].Trim().Equals(""))
@@ -734,7 +734,7 @@ Delete Office_UserDelete Where TableName='Office_Document' And CID=@ID
                     strSql.Append("Insert Into Office_RelateUser(RID,TableName,RelateID,TypeID,CID)values(@RID_C,'Office_Document_C',@ID,'3','" + Cpost[i] + "') \n");
                 }
             }
-            strSql.Append("Select @RID_M=IsNull(Max(RID),0)+1 From Office_RelateUser \n");
+            strSql.Append("Select @RID_M=IsNull(Max(RID),0)+1 From Office_RelateUser WITH(UPDLOCK,HOLDLOCK) \n");
             for (int i = 0; i < Mrelateuser.Length; i++)
             {
                 if (!Mrelateuser[i].Trim().Equals(""))
@@ -821,7 +821,7 @@ Where ID=@ID
             strSql.Append("Begin Transaction \n"
                + "Declare @ID bigint,@RID_C bigint ,@RID_M bigint \n"
                + "Select @ID=ID,@RID_C=ChiefRelateUser,@RID_M=MinorRelateUser From Office_Document Where ID=" + ID + " \n"
-               + "IF (IsNull(@RID_C,0)=0) Select @RID_C=IsNull(Max(RID),0)+1 From Office_RelateUser \n"
+               + "IF (IsNull(@RID_C,0)=0) Select @RID_C=IsNull(Max(RID),0)+1 From Office_RelateUser WITH(UPDLOCK,HOLDLOCK) \n"
                + "Delete Office_RelateUser Where RID=@RID_C \n");
 
             for (int i = 0; i < Crelateuser.Length; i++)
@@ -846,7 +846,7 @@ Where ID=@ID
                     strSql.Append("Insert Into Office_RelateUser(RID,TableName,RelateID,TypeID,CID)values(@RID_C,'Office_Document_C',@ID,'3','" + Cpost[i] + "') \n");
                 }
             }
-            strSql.Append("IF (IsNull(@RID_M,0)=0) Select @RID_M=IsNull(Max(RID),0)+1 From Office_RelateUser \n"
+            strSql.Append("IF (IsNull(@RID_M,0)=0) Select @RID_M=IsNull(Max(RID),0)+1 From Office_RelateUser WITH(UPDLOCK,HOLDLOCK) \n"
                 + "Delete Office_RelateUser Where RID=@RID_M \n");
             for (int i = 0; i < Mrelateuser.Length; i++)
             {

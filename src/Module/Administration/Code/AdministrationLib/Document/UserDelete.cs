@@ -240,7 +240,7 @@ And CID IN(" + CID + @")
         private static string FilterIdList(string ids)
         {
             if (string.IsNullOrEmpty(ids))
-                return ids;
+                return "-1";
             List<string> list = new List<string>();
             foreach (string item in ids.Split(','))
             {

@@ -216,7 +216,7 @@ From HR_Vote A Where 1=1 ";
             DataTable dt = new DataTable();
             ParameterList pl = new ParameterList();
             pl.addParameter("@ItemID", SqlDbType.VarChar, 9999999, ItemID);
-            pl.addParameter("@UserID", SqlDbType.BigInt, 0, COSystemLib.Ado.SystemUsers.UserID);
+            pl.addParameter("@UserID", SqlDbType.BigInt, 0, UserID);
 
             ReturnCode rc = COSystemLib.DataSource.RunProc("HR_Vote_Vote", pl, dt);
 
@@ -434,7 +434,7 @@ From HR_Vote A Where 1=1 ";
             int itemCount = 0;
             string ExistItemID = string.Empty;
             sbItem.Append(GetItem(Item, out ExistItemID, out itemCount));
-            Sup.Append("Begin Transaction \n");
+            Sup.Append("Set XACT_ABORT ON \nBegin Transaction \n");
             Sup.Append("Declare @VoteID bigint, \n");
             Sup.Append("    @CreateUserID bigint,\n");
             Sup.Append("    @IsPublic int \n");
@@ -502,7 +502,8 @@ From HR_Vote A Where 1=1 ";
             Sup.AppendLine("Commit Transaction");
             DataTable dt = new DataTable();
             ReturnCode rc = COSystemLib.DataSource.Query(Sup.ToString(), null, dt);
-            SyncNews(Vote, dt, ID);
+            if (rc.Code > 0)
+                SyncNews(Vote, dt, ID);
             return rc;
 
         }
