@@ -127,7 +127,7 @@ Select @GroupID,T.UserID From @Table T
         public ReturnCode Save(Hashtable ht, string ID)
         {
             StringBuilder sb = new StringBuilder();
-            string str = "Begin Transaction \nUpdate System_Group Set ";
+            string str = "Begin Transaction \n";
 
 
             IDictionaryEnumerator myEnumerator = ht.GetEnumerator();
@@ -145,7 +145,7 @@ Select @GroupID,T.UserID From @Table T
             }
             if (!sb.ToString().Equals(""))
             {
-                str += sb.ToString().Substring(0, sb.ToString().Length - 1) + " \n Where ID=@ID \n";
+                str += "Update System_Group Set " + sb.ToString().Substring(0, sb.ToString().Length - 1) + " \n Where ID=@ID \n";
             }
             str += "Commit Transaction";
 
