@@ -6,7 +6,7 @@ using COSystemLib.Base;
 
 namespace COSystemLib
 {
-    public enum OperatorType { FindAll, Search, Add, ADD, Insert, Update, UPDATE, Modify, Delete, Del }
+    public enum OperatorType { FindAll, Search, Add, Update, Delete }
 
     public enum LoggerType { Simple, Operation, System, Save, ADD, Update }
 
@@ -78,24 +78,19 @@ namespace COSystemLib
             {
                 string column = "[" + p.ParameterName.TrimStart('@') + "]";
                 columns.Append(columns.Length > 0 ? "," : "").Append(column);
-                values.Append(values.Length > 0 ? "," : "").Append(type == OperatorType.Add || type == OperatorType.ADD || type == OperatorType.Insert ? "" : column + "=").Append(p.ParameterName);
+                values.Append(values.Length > 0 ? "," : "").Append(type == OperatorType.Add ? "" : column + "=").Append(p.ParameterName);
             }
             string where = " WHERE 1=1" + string.Join("", parameters.Conditions.ToArray());
             string sql;
             switch (type)
             {
                 case OperatorType.Add:
-                case OperatorType.ADD:
-                case OperatorType.Insert:
                     // 新记录的标识随结果返回到 Datatable
                     return submit("INSERT INTO " + TableName + " (" + columns + ") VALUES (" + values + ")\nSELECT SCOPE_IDENTITY()", type);
                 case OperatorType.Update:
-                case OperatorType.UPDATE:
-                case OperatorType.Modify:
                     sql = "UPDATE " + TableName + " SET " + values + where;
                     break;
                 case OperatorType.Delete:
-                case OperatorType.Del:
                     sql = "DELETE FROM " + TableName + where;
                     break;
                 default:

@@ -54,7 +54,7 @@ namespace AdministrationLib.Document
             Parameters.addParameter("@Content", Content);
             Parameters.addParameter("@CreateUserID", HttpContext.Current.Session["UserID"].ToString());
             Parameters.addParameter("@CreateDate", DateTime.Now.ToString());
-            return submit(OperatorType.Insert, LoggerType.System);
+            return submit(OperatorType.Add, LoggerType.System);
         }
         public ReturnCode addReply(string TableName, Int64 CID, Int64 CommentID, string Content, out Int64 ReplyID)
         {

@@ -176,7 +176,7 @@ And  ID Not IN(Select CID From Office_ReadLog Where DataTable='Office_Comment' A
         public int delete(string Id)
         {
             base.Parameters.addConditions("AND", "Id=" + PublicFuction.CNullToInt64(Id));
-            return base.submit(OperatorType.Del);
+            return base.submit(OperatorType.Delete);
         }
         /// <summary>
         /// 增加点击次数

@@ -371,7 +371,7 @@ Else
         public int delRID(string RID)
         {
             base.Parameters.addConditions("AND", "RID=" + PublicFuction.CNullToInt64(RID));
-            return base.submit(OperatorType.Del, LoggerType.Simple);
+            return base.submit(OperatorType.Delete, LoggerType.Simple);
         }
         /// <summary>
         /// 删除相关人员，相关部门等
@@ -385,7 +385,7 @@ Else
             base.Parameters.addConditions("AND", "TableName='" + SqlText(TableName) + "'");
             base.Parameters.addConditions("AND", "TypeID='" + SqlText(TypeID) + "'");
             base.Parameters.addConditions("AND", "CID='" + SqlText(CID) + "'");
-            return base.submit(OperatorType.Del, LoggerType.Simple);
+            return base.submit(OperatorType.Delete, LoggerType.Simple);
         }
         /// <summary>
         /// 删除相关人员，相关部门等
@@ -397,7 +397,7 @@ Else
         {
             base.Parameters.addConditions("AND", "RelateID=" + PublicFuction.CNullToInt64(RelateID));
             base.Parameters.addConditions("AND", "TableName='" + SqlText(TableName) + "'");
-            return base.submit(OperatorType.Del, LoggerType.Simple);
+            return base.submit(OperatorType.Delete, LoggerType.Simple);
         }
         /// <summary>
         /// 删除相关人员，相关部门等
@@ -407,7 +407,7 @@ Else
         public int delRelateID(string RelateID)
         {
             base.Parameters.addConditions("AND", "RelateID=" + PublicFuction.CNullToInt64(RelateID));
-            return base.submit(OperatorType.Del, LoggerType.Simple);
+            return base.submit(OperatorType.Delete, LoggerType.Simple);
         }
         /// <summary>
         /// 为移动端提供的删除方法
@@ -428,7 +428,7 @@ Else
         public int delete(string Id)
         {
             base.Parameters.addConditions("AND", "Id=" + PublicFuction.CNullToInt64(Id));
-            return base.submit(OperatorType.Del);
+            return base.submit(OperatorType.Delete);
         }
     }
 }

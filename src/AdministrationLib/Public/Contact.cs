@@ -285,7 +285,7 @@ Delete Office_Contact
             this.Parameters.addParameter("@IsInner", "0");
             this.Parameters.addParameter("@CreateUserID", HttpContext.Current.Session["UserID"].ToString());
             this.Parameters.addParameter("@CreateDate", DateTime.Now.ToString());
-            return this.submit(OperatorType.ADD, LoggerType.ADD);
+            return this.submit(OperatorType.Add, LoggerType.ADD);
         }
 
         /// <returns>errorcode code</returns>
@@ -367,7 +367,7 @@ Delete Office_Contact
             long contactID;
             long.TryParse(ID, out contactID);
             this.Parameters.addConditions("AND", "ID=" + contactID);
-            return this.submit(OperatorType.UPDATE, LoggerType.ADD);
+            return this.submit(OperatorType.Update, LoggerType.ADD);
         }
 
         public String GetMobilePhone(String account)

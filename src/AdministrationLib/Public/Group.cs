@@ -304,7 +304,7 @@ Delete System_Group Where ID IN(" + FormatIdList(CID) + @") And CreateUserID IN(
             this.Parameters.addParameter("@TableName", TableName);
             this.Parameters.addParameter("@IsPublic", IsPublic);
             this.Parameters.addConditions("AND", "ID=" + PublicFuction.CNullToInt64(ID));
-            return this.submit(OperatorType.Modify, LoggerType.Save);
+            return this.submit(OperatorType.Update, LoggerType.Save);
         }
 
         #endregion

@@ -256,7 +256,7 @@ DROP Table #temp1 ";
             this.Parameters.addParameter("@OrderID", OrderID);
             this.Parameters.addParameter("@Remark", Remark);
             this.Parameters.addConditions("AND", "StampTypeID=" + Convert.ToString(id));
-            return this.submit(OperatorType.Modify);
+            return this.submit(OperatorType.Update);
         }
     }
 }
