@@ -219,8 +219,7 @@ namespace AdministrationLib.Archives
             this.Parameters.addParameter("@registerDateTime", Base.PublicFuction.CDateToStr(System.DateTime.Now));
 
             this.Parameters.addParameter("@fileAccessory", Base.PublicFuction.CNullToStr(newFileId));
-            long intreturn = 0;
-            intreturn = this.submit(OperatorType.Add, LoggerType.Operation );
+            long intreturn = this.submit(OperatorType.Add, LoggerType.Operation );
 
             if (intreturn >= 0)
             {

@@ -80,7 +80,7 @@ And IsNull(A.Status,0) Not IN (0)
                 catch
                 { }
 
-                return ((ReturnCode)DataSource.RunProc("Office_Document_Search", pl)).Code;
+                return DataSource.RunProc("Office_Document_Search", pl).Code;
             }
             catch
             { return rc.Code; }

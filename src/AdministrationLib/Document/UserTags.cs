@@ -31,7 +31,7 @@ namespace AdministrationLib.Document
                 pl.addParameter(e.Key.ToString(), SqlDbType.VarChar, 8000, e.Value.ToString());
             }
             pl.addParameter("@UserID", SqlDbType.VarChar, 20, HttpContext.Current.Session["UserID"].ToString());
-            return (ReturnCode)DataSource.RunProc("Office_Document_UserTagsSave", pl);
+            return DataSource.RunProc("Office_Document_UserTagsSave", pl);
         }
 
         public DataTable QueryTags(string DocumentID)

@@ -42,7 +42,7 @@ End
 
         public void Hits(long ID)
         {
-            string sql=@" Update Office_Mail Set Hits=IsNull(Hits,0)+1 Where ID=" + ID.ToString(); ;
+            string sql=@" Update Office_Mail Set Hits=IsNull(Hits,0)+1 Where ID=" + ID.ToString();
             if (HttpContext.Current.Session["UserID"]!=null)
             {
                 sql=sql+@" 

@@ -25,7 +25,6 @@ namespace AdministrationLib.Stamp
         public ReturnCode Add(Hashtable ht)
         {
             string strSql = string.Empty;
-            ReturnCode rc = new ReturnCode();
             StringBuilder sbKey = new StringBuilder();
             StringBuilder sbValue = new StringBuilder();
             IDictionaryEnumerator myEnumerator = ht.GetEnumerator();
@@ -53,8 +52,7 @@ namespace AdministrationLib.Stamp
 
         public ReturnCode Del(string ids)
         {
-            string strSql = "";
-            strSql = "update WF_StampManage set State=1,UpdateUserId=" + SystemUsers.UserID + ",UpdateTime='" + DateTime.Now.ToString() + "'" + " where ID in (" + FormatIdList(ids) + ")";
+            string strSql = "update WF_StampManage set State=1,UpdateUserId=" + SystemUsers.UserID + ",UpdateTime='" + DateTime.Now.ToString() + "'" + " where ID in (" + FormatIdList(ids) + ")";
             return DataSource.Execute(strSql, null);//删除
         }
         #endregion

@@ -146,7 +146,7 @@ select * from Administration_StampType Where StampTypeID=@ID
             DataSource.Query(sql, myPra, dt);
             if (dt != null && dt.Rows.Count > 0)
             {
-                return PublicFuction.CNullToInt((dt.Rows[0]).ItemArray[0]);
+                return PublicFuction.CNullToInt(dt.Rows[0].ItemArray[0]);
             }
             return 0;
         }

@@ -562,7 +562,7 @@ Delete WEB_Resource Where FromBy='投票' And Keywords=Convert(varchar(20),@Vote
             ParameterList pl = new ParameterList();
             pl.addParameter("@FigerId", SqlDbType.VarChar, 0, FigerId ?? string.Empty);
             DataTable dt = new DataTable();
-            COSystemLib.DataSource.Query(sSQL.ToString(), pl, dt);
+            COSystemLib.DataSource.Query(sSQL, pl, dt);
             return dt;
         }
         public int SuppVote(int VoteID, int ItemID, string FigerId)
@@ -574,7 +574,7 @@ Delete WEB_Resource Where FromBy='投票' And Keywords=Convert(varchar(20),@Vote
                                                       END ", VoteID, ItemID);
             ParameterList pl = new ParameterList();
             pl.addParameter("@FigerId", SqlDbType.VarChar, 0, FigerId ?? string.Empty);
-            ReturnCode rc = COSystemLib.DataSource.Execute(sSQL.ToString(), pl);
+            ReturnCode rc = COSystemLib.DataSource.Execute(sSQL, pl);
             return rc.Code;
         }
         public int CancelVote(int VoteID, int ItemID, string FigerId)
@@ -583,7 +583,7 @@ Delete WEB_Resource Where FromBy='投票' And Keywords=Convert(varchar(20),@Vote
                                                       update HR_VoteItem   set VoteCount=(select COUNT(ID) from HR_VoteList where ItemID={1} ) where ID={1}  ;", VoteID, ItemID);
             ParameterList pl = new ParameterList();
             pl.addParameter("@FigerId", SqlDbType.VarChar, 0, FigerId ?? string.Empty);
-            ReturnCode rc = COSystemLib.DataSource.Execute(sSQL.ToString(), pl);
+            ReturnCode rc = COSystemLib.DataSource.Execute(sSQL, pl);
             return rc.Code;
         }
         public int VisitVote(int VoteID, int ItemID, string FigerId)
@@ -591,7 +591,7 @@ Delete WEB_Resource Where FromBy='投票' And Keywords=Convert(varchar(20),@Vote
             string sSQL = string.Format(@"update HR_VoteItem   set PopCount=PopCount+1 where ID={1} ;
                                                       select PopCount from HR_VoteItem where ID={1} ; ", VoteID, ItemID, FigerId);
             DataTable dt = new DataTable();
-            ReturnCode rc = COSystemLib.DataSource.Query(sSQL.ToString(), null, dt);
+            ReturnCode rc = COSystemLib.DataSource.Query(sSQL, null, dt);
             if (dt != null && dt.Rows.Count > 0)
             {
                 return PublicFuction.CNullToInt(dt.Rows[0][0]);
@@ -605,7 +605,7 @@ Delete WEB_Resource Where FromBy='投票' And Keywords=Convert(varchar(20),@Vote
                                                     left join HR_VoteItem b on b.VoteID=a.ID 
                                                     where a.ID={0} and b.ID={1} ", VoteID, ItemID);
             DataTable dt = new DataTable();
-            COSystemLib.DataSource.Query(sSQL.ToString(), null, dt);
+            COSystemLib.DataSource.Query(sSQL, null, dt);
             return dt;
         }
         public DataTable GetVoteInfo(int VoteID)
@@ -617,7 +617,7 @@ Delete WEB_Resource Where FromBy='投票' And Keywords=Convert(varchar(20),@Vote
                                                     from HR_Vote a
                                                     where a.ID={0} ", VoteID);
             DataTable dt = new DataTable();
-            COSystemLib.DataSource.Query(sSQL.ToString(), null, dt);
+            COSystemLib.DataSource.Query(sSQL, null, dt);
             return dt;
         }
         public DataTable GetItemList(int VoteID, string FigerId)
@@ -631,7 +631,7 @@ Delete WEB_Resource Where FromBy='投票' And Keywords=Convert(varchar(20),@Vote
             ParameterList pl = new ParameterList();
             pl.addParameter("@FigerId", SqlDbType.VarChar, 0, FigerId ?? string.Empty);
             DataTable dt = new DataTable();
-            COSystemLib.DataSource.Query(sSQL.ToString(), pl, dt);
+            COSystemLib.DataSource.Query(sSQL, pl, dt);
             return dt;
         }
         #endregion
