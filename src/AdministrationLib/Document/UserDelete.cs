@@ -20,7 +20,7 @@ namespace AdministrationLib.Document
         { }
 
 
-        public int DelDocumentAll(string Conditon)
+        public int DelDocumentAll(string Condition)
         {
             string SqlString = @"Declare @UserID Bigint 
   Set @UserID=" + HttpContext.Current.Session["UserID"].ToString() + @" 
@@ -47,9 +47,9 @@ And IsNull(A.Status,0) Not IN (0)
 ";
 
 
-            if (Conditon != null)
+            if (Condition != null)
             {
-                SqlString += Conditon;
+                SqlString += Condition;
             }
             return DataSource.Execute(SqlString, null).Code;
         }

@@ -324,10 +324,10 @@ Left Join System_Users U  WITH(NOLOCK)  On A.CreateUserID=U.UserID  Where A.ID=@
             {
                 ht.Add("CreateUserID", HttpContext.Current.Session["UserID"].ToString());
             }
-            string[] arrMainUsre = ht["MainUserID"] == null ? string.Empty.Split(',') : ht["MainUserID"].ToString().Split(',');
-            string[] arrMinorUsre = ht["MinorUserID"] == null ? string.Empty.Split(',') : ht["MinorUserID"].ToString().Split(',');
+            string[] arrMainUser = ht["MainUserID"] == null ? string.Empty.Split(',') : ht["MainUserID"].ToString().Split(',');
+            string[] arrMinorUser = ht["MinorUserID"] == null ? string.Empty.Split(',') : ht["MinorUserID"].ToString().Split(',');
 
-            string[] arrMCMainUsre = arrMinorUsre.Except(arrMainUsre).ToArray();
+            string[] arrMinorExceptMainUser = arrMinorUser.Except(arrMainUser).ToArray();
 
             if (ht["MainUser"] != null)
                 ht.Remove("MainUser");
@@ -378,11 +378,11 @@ Left Join System_Users U  WITH(NOLOCK)  On A.CreateUserID=U.UserID  Where A.ID=@
             ArrayList sbUserList = new ArrayList();
 
 
-            for (int i = 0 ; i < arrMainUsre.Length ; i ++)
+            for (int i = 0 ; i < arrMainUser.Length ; i ++)
             {
-                if (!string.IsNullOrEmpty(arrMainUsre[i]))
+                if (!string.IsNullOrEmpty(arrMainUser[i]))
                 {
-                    if (arrMainUsre[i] == "0")
+                    if (arrMainUser[i] == "0")
                         TrueMainUser = "0";
                     else
                     {
@@ -390,17 +390,17 @@ Left Join System_Users U  WITH(NOLOCK)  On A.CreateUserID=U.UserID  Where A.ID=@
                         {
                             sbUser.AppendLine(",");
                         }
-                        sbUser.Append("(1,@ID," + PublicFuction.CNullToInt64(arrMainUsre[i]) + ")");
-                        sbUserList.Add("(1,@ID," + PublicFuction.CNullToInt64(arrMainUsre[i]) + ")");
+                        sbUser.Append("(1,@ID," + PublicFuction.CNullToInt64(arrMainUser[i]) + ")");
+                        sbUserList.Add("(1,@ID," + PublicFuction.CNullToInt64(arrMainUser[i]) + ")");
                         MainUser ++;
                     }
                 }
             }
-            for (int i = 0; i < arrMCMainUsre.Length; i++)
+            for (int i = 0; i < arrMinorExceptMainUser.Length; i++)
             {
-                if (!string.IsNullOrEmpty(arrMCMainUsre[i]))
+                if (!string.IsNullOrEmpty(arrMinorExceptMainUser[i]))
                 {
-                    if (arrMCMainUsre[i] == "0")
+                    if (arrMinorExceptMainUser[i] == "0")
                         TrueMinorUser = "0";
                     else
                     {
@@ -408,8 +408,8 @@ Left Join System_Users U  WITH(NOLOCK)  On A.CreateUserID=U.UserID  Where A.ID=@
                         {
                             sbUser.AppendLine(",");
                         }
-                        sbUser.Append("(2,@ID," + PublicFuction.CNullToInt64(arrMCMainUsre[i]) + ")");
-                        sbUserList.Add("(2,@ID," + PublicFuction.CNullToInt64(arrMCMainUsre[i]) + ")");
+                        sbUser.Append("(2,@ID," + PublicFuction.CNullToInt64(arrMinorExceptMainUser[i]) + ")");
+                        sbUserList.Add("(2,@ID," + PublicFuction.CNullToInt64(arrMinorExceptMainUser[i]) + ")");
                         MinorUser++;
                     }
                 }
@@ -419,7 +419,7 @@ Left Join System_Users U  WITH(NOLOCK)  On A.CreateUserID=U.UserID  Where A.ID=@
 
 
             ReturnCode rc = new ReturnCode();
-            StringBuilder sbFirt = new StringBuilder();
+            StringBuilder sbFirst = new StringBuilder();
             StringBuilder sbSecond = new StringBuilder();
             StringBuilder Sql = new StringBuilder();
             Sql.Append(@"Begin Transaction 
@@ -430,7 +430,7 @@ Insert Into Office_Mail
             IDictionaryEnumerator mEnumerator = ht.GetEnumerator();
             while (mEnumerator.MoveNext())
             {
-                sbFirt.Append("[" + PublicFuction.CStrToSqlStr(mEnumerator.Key.ToString()) + "],");
+                sbFirst.Append("[" + PublicFuction.CStrToSqlStr(mEnumerator.Key.ToString()) + "],");
                 if (!string.IsNullOrEmpty(mEnumerator.Value.ToString()))
                 {
                     if (mEnumerator.Value.ToString().Equals("NULL"))
@@ -443,8 +443,8 @@ Insert Into Office_Mail
                 else
                     sbSecond.Append("NULL,");
             }
-            if (!sbFirt.ToString().Equals(""))
-                Sql.Append(sbFirt.ToString().Substring(0, sbFirt.ToString().Length - 1) + "\n" + ")Values(\n" + sbSecond.ToString().Substring(0, sbSecond.ToString().Length - 1) + ")\n");
+            if (!sbFirst.ToString().Equals(""))
+                Sql.Append(sbFirst.ToString().Substring(0, sbFirst.ToString().Length - 1) + "\n" + ")Values(\n" + sbSecond.ToString().Substring(0, sbSecond.ToString().Length - 1) + ")\n");
 
             Sql.Append("Select @ID=SCOPE_IDENTITY() \n");
             // 不知为啥会有些数据已存在
@@ -557,10 +557,10 @@ Left Join Office_MailUser R ON R.MailID=@ID And R.UserID=A.UserID
         /// <returns></returns>
         public ReturnCode Edit(Hashtable ht, long ID)
         {
-            string str = ht["MainUserID"] != null ? ht["MainUserID"].ToString().Trim() : string.Empty;
-            string str1 = ht["MinorUserID"] != null ? ht["MinorUserID"].ToString().Trim() : string.Empty;
-            string[] MainUser = str.Split(',');
-            string[] MinorUser = str1.Split(',');
+            string strMainUserID = ht["MainUserID"] != null ? ht["MainUserID"].ToString().Trim() : string.Empty;
+            string strMinorUserID = ht["MinorUserID"] != null ? ht["MinorUserID"].ToString().Trim() : string.Empty;
+            string[] MainUser = strMainUserID.Split(',');
+            string[] MinorUser = strMinorUserID.Split(',');
 
             if (ht["LastType"] != null)
             {
@@ -582,7 +582,7 @@ Left Join Office_MailUser R ON R.MailID=@ID And R.UserID=A.UserID
             }
             ht.Add("SendDate", "GetDate()");
             ReturnCode rc = new ReturnCode();
-            StringBuilder sbSecend = new StringBuilder();
+            StringBuilder sbSecond = new StringBuilder();
             StringBuilder Sql = new StringBuilder();
             Sql.Append("Begin Transaction \n" +
 @"Declare @ID bigint 
@@ -591,19 +591,19 @@ Update Office_Mail Set ");
             IDictionaryEnumerator mEnumerator = ht.GetEnumerator();
             while (mEnumerator.MoveNext())
             {
-                sbSecend.Append("\n [" + mEnumerator.Key.ToString() + "]=");
+                sbSecond.Append("\n [" + mEnumerator.Key.ToString() + "]=");
                 if (!mEnumerator.Value.ToString().Trim().Equals(""))
                 {
                     if (mEnumerator.Value.ToString().Equals("GetDate()", StringComparison.OrdinalIgnoreCase))
-                        sbSecend.Append(mEnumerator.Value.ToString() + ",");
+                        sbSecond.Append(mEnumerator.Value.ToString() + ",");
                     else
-                        sbSecend.Append("'" + PublicFuction.CStrToSqlStr(mEnumerator.Value.ToString()) + "',");
+                        sbSecond.Append("'" + PublicFuction.CStrToSqlStr(mEnumerator.Value.ToString()) + "',");
                 }
                 else
-                    sbSecend.Append("Null,");
+                    sbSecond.Append("Null,");
             }
-            if (!sbSecend.ToString().Equals(""))
-                Sql.Append(sbSecend.ToString().Substring(0, sbSecend.ToString().Length - 1) + " \n Where ID=@ID \n");
+            if (!sbSecond.ToString().Equals(""))
+                Sql.Append(sbSecond.ToString().Substring(0, sbSecond.ToString().Length - 1) + " \n Where ID=@ID \n");
 
             int MainUserCount=0, MinorUserCount=0;
             string TrueMainUser = "Null";

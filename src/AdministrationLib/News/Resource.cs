@@ -78,11 +78,11 @@ Update WEB_Resource Set Hits=IsNull(Hits,0)+1 Where ID=@ID
             COSystemLib.Base.ReturnCode rc = new COSystemLib.Base.ReturnCode();
             rc.Code = 100;
 
-            Hashtable hashtable1 = new Hashtable();
-            hashtable1.Add("@PageSize", "9999999");
-            hashtable1.Add("@Page", 0);
-            hashtable1.Add("@IsRead", 0);
-            DataTable dataTable = new Resource().Query(hashtable1);
+            Hashtable ht = new Hashtable();
+            ht.Add("@PageSize", "9999999");
+            ht.Add("@Page", 0);
+            ht.Add("@IsRead", 0);
+            DataTable dataTable = new Resource().Query(ht);
 
             try
             {
