@@ -43,6 +43,9 @@ namespace AdministrationLib.Tests
             Assert.Equal("目录-子改", catalog.Query(" And A.ArchivesID=" + child).Rows[0]["ArchivesName"]);
             Assert.Equal(1, catalog.delete(child));
             Assert.Equal(0, catalog.find(child));
+
+            Assert.True(catalog.add("目录-无父", "", "1", null) < 0);
+            Assert.Equal(0, catalog.Query(" And A.ArchivesName='目录-无父'").Rows.Count);
         }
 
         [Fact]

@@ -56,9 +56,17 @@ namespace SqlServerStandIn
                 foreach (DbParameter p in parameters)
                 {
                     string name = p.ParameterName.StartsWith("@") ? p.ParameterName : "@" + p.ParameterName;
-                    values[name] = p.Value;
                     Variable v = new Variable { Kind = KindOf(p.DbType) };
-                    Assign(v, p.Value);
+                    object value = p.Value;
+                    if (v.Kind != 's' && value is string)
+                    {
+                        // SqlClient converts a typed parameter with .NET's rules before the batch runs
+                        Type to = Type.GetType("System." + p.DbType) ?? (v.Kind == 'd' ? typeof(DateTime) : typeof(decimal));
+                        try { value = Convert.ChangeType(value, to, null); }
+                        catch (Exception) { throw new TsqlException("Failed to convert parameter value from a String to a " + to.Name + "."); }
+                    }
+                    values[name] = value;
+                    Assign(v, value);
                     scope.Vars[name] = v;
                 }
                 if (isProcedure)
